@@ -1,0 +1,8 @@
+using System;
+
+public class DebugMethodAttribute : Attribute
+{
+    public DebugMethodAttribute()
+    {
+    }
+}

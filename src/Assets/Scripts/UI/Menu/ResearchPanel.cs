@@ -1,0 +1,80 @@
+using UnityEngine;
+
+namespace Game.Hud.Menu
+{
+	public class ResearchPanel : MonoBehaviour
+	{
+		public ResearchController ResearchController;
+
+		public ResearchPanelItem ResearchPanelItemPrefab;
+
+		public GameObject TransitionArrow;
+
+		public GameObject AutomationResearch;
+		public GameObject ShuntingResearch;
+		public GameObject TrackSpeedResearch;
+		public GameObject StationResearch;
+		public GameObject NotificationResearch;
+
+		private void Awake()
+		{
+			CreateItems(ResearchController.ResearchCategory.Automation, AutomationResearch);
+			CreateItems(ResearchController.ResearchCategory.Shunting, ShuntingResearch);
+			CreateItems(ResearchController.ResearchCategory.Tracks, TrackSpeedResearch);
+			CreateItems(ResearchController.ResearchCategory.Station, StationResearch);
+			CreateItems(ResearchController.ResearchCategory.Notification, NotificationResearch);
+		}
+
+		private void CreateItems(ResearchController.ResearchCategory category, GameObject categoryHolder)
+		{
+			var needed = ResearchController.GetAutomationByCategory(category).GetEnumerator();
+			var wasTransition = false;
+			var extraItem = false;
+
+			foreach (Transform child in categoryHolder.transform)
+			{
+				if (wasTransition)
+				{
+					wasTransition = false;
+					if (extraItem) { Destroy(child.gameObject); }
+					continue;
+				}
+
+				if(!needed.MoveNext())
+				{
+					Destroy(child.gameObject);
+					extraItem = true;
+				}
+				else
+				{
+					var item = child.GetComponent<ResearchPanelItem>();
+					if (needed.Current != null && !needed.Current.Equals(item.Item))
+					{
+						item.Item = needed.Current;
+					}
+				}
+
+				wasTransition = true;
+			}
+
+			while (needed.MoveNext())
+			{
+				NewItem(categoryHolder, needed.Current);
+			}
+
+			Destroy(categoryHolder.transform.GetChild(categoryHolder.transform.childCount - 1).gameObject);
+
+			needed.Dispose();
+		}
+
+		private void NewItem(GameObject parent, ResearchController.ResearchItem item)
+		{
+			var itemSlot = Instantiate(ResearchPanelItemPrefab);
+			itemSlot.transform.SetParent(parent.transform, false);
+			itemSlot.Item = item;
+
+			var itemTransition = Instantiate(TransitionArrow);
+			itemTransition.transform.SetParent(parent.transform, false);
+		}
+	}
+}

@@ -1,0 +1,6 @@
+namespace Game.Train {
+public class CargoCar : Vehicle {
+	public CargoCar() { }
+	public override bool HasControlPost { get { return false; } }
+}
+}

@@ -1,0 +1,6 @@
+namespace Game.Train {
+public class PassengerCar : Vehicle {
+	public PassengerCar() { }
+	public override bool HasControlPost { get { return false; } }
+}
+}

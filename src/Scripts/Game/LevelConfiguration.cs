@@ -1,0 +1,7 @@
+namespace Game
+{
+    public static class LevelConfiguration
+    {
+        public static string CurrentLevel = "campaign";
+    }
+}
