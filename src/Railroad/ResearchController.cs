@@ -30,7 +30,8 @@ namespace Game {
                         .Select(item => item.Load())
                         .ToLookup(item => item.Research);
 
-                researchController.CurrentResearch = currentResearch;
+                researchController.CurrentResearch = researchController.ResearchProgress
+                    .SelectMany(item => item.AsEnumerable()).FirstOrDefault(item => item.Id == currentResearch?.Id);
             }
         }
 

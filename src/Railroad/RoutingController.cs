@@ -44,7 +44,7 @@ namespace Game {
                 if (route == null) return;
                 ClearSelection();
 
-                if (path.NextSemaphore != null && path.NextSemaphore.Type != SemaphoreType.Deactivating)
+                if (path.NextSemaphore != null && path.NextSemaphore.Type != Semaphore.SemaphoreType.Manual)
                     NodeSelectedForRoute(path.NextSemaphore);
 
                 route.Select(n => n.GetBoardNode())
@@ -105,7 +105,7 @@ namespace Game {
             Interlocking.DeallocatePath(semaphore);
         }
 
-        private static bool ModifKeyPressed() => Input.GetKey(KeyCode.LeftControl);
+        private static bool ModifKeyPressed() => UnityEngine.Input.GetKey(KeyCode.LeftControl);
 
         public List<Node> GetPossibleDestinations() {
             return new List<Node>(possibleDestinations);

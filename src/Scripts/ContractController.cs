@@ -2,7 +2,6 @@ namespace Game.Contract {
     using System;
     using System.Collections.Generic;
     using System.Linq;
-    using Common;
     using Game.Board;
     using Game.Level;
     using Game.Railroad;
@@ -11,7 +10,6 @@ namespace Game.Contract {
     using Game.Time;
     using Game.Topology;
     using Game.Train;
-    using Game.Util;
     using Hud;
     using UnityEngine;
     using Debug = UnityEngine.Debug;
@@ -84,7 +82,7 @@ namespace Game.Contract {
             // at this point we certainly have 2+ stations
 
             // mark expired contracts
-            Contracts.Where(contract => contract.Prototype == null && contract.Status == ContractStatus.OFFERED && contract.OfferedUntil < TimeController.CurrentTime).ForEach(contract => contract.Status = ContractStatus.EXPIRED);
+            Contracts.Where(contract => contract.Prototype == null && contract.Status == ContractStatus.NEW && contract.OfferedUntil < TimeController.CurrentTime).ForEach(contract => contract.Status = ContractStatus.EXPIRED);
 
             // delete expired contracts
             Contracts.RemoveAll(contract => contract.Status == ContractStatus.EXPIRED);

@@ -32,7 +32,7 @@ namespace Game
             InputController.RoutingMode();
         }
 
-        public TrainAutomation NewTrainAutomation(Contract contract, TrainAutomation.AutomationType automationType)
+        public TrainAutomation NewTrainAutomation(Contract.Contract contract, TrainAutomation.AutomationType automationType)
         {
             TrainAutomation automation = new TrainAutomation(automationType);
             CurrentlyEditedAutomation = automation;
@@ -84,7 +84,7 @@ namespace Game
             AutomationEntry automationEntry = CurrentlyEditedAutomation.Entries.FirstOrDefault(entry => Equals(entry.Node, n));
             if (automationEntry == null)
             {
-                AutomationEntry newEntry = (AutomationEntry) System.Activator.CreateInstance(type, n);
+                AutomationEntry newEntry = (AutomationEntry) System.Activator.CreateInstance(type, new object[] { n });
                 CurrentlyEditedAutomation.Entries.Add(newEntry);
             }
             else
@@ -93,7 +93,7 @@ namespace Game
             }
         }
 
-        public void CheckForOtherTrainStopped(List<TrainAutomation> automation, Contract contract, Track track)
+        public void CheckForOtherTrainStopped(List<TrainAutomation> automation, Contract.Contract contract, Track track)
         {
             List<AutomationEntry> stopEntries = automation.Where(
                     trainAutomation =>

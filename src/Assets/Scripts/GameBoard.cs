@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Game.IO;
 using Game.Railroad;
 using Game.Topology;
 using JetBrains.Annotations;
@@ -44,7 +43,7 @@ namespace Game.Board
                     continue;
                 }
                 station.StationSign.Clear();
-                Destroy(station.StationSign);
+                Destroy(station.StationSign.gameObject);
             }
             GameController.NodeRepository?.Clear();
         }
@@ -370,7 +369,7 @@ namespace Game.Board
         {
             node.Active = true;
             node.GetBoardNode()?.Deselect();
-            if (node is Track track && track.Station != null)
+            if (node is Track track && track.Station != null && track.Station.StationSign != null)
             {
                 track.Station.StationSign.SignEnabled = true;
             }

@@ -138,7 +138,7 @@ namespace Game
         private void LevelCompleted(object[] args)
         {
             var eventData = new Dictionary<string, object>();
-            if (this.currentLevelScoringModel == ScoringModel.DECREASING)
+            if (this.currentLevelScoringModel == ScoringModel.DECREASING_SCORE)
                 eventData.Add("score", this.DecreasingScore.Score);
 
             if (SendEvents)

@@ -57,11 +57,13 @@ namespace Game
                 {
                     case ScoringModel.DECREASING_SCORE:
                         Wallet.Disable();
+                        DecreasingScore.Disable();
                         DecreasingScore.Enable();
                         DecreasingScore.InitScore(CurrentLevel.InitialScore, (int) UnityEngine.Time.fixedTime);
                         break;
                     case ScoringModel.ECONOMY:
                         DecreasingScore.Disable();
+                        Wallet.Disable();
                         Wallet.Enable();
                         Wallet.InitWallet(CurrentLevel.InitialScore);
                         break;

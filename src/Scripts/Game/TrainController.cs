@@ -368,15 +368,15 @@ namespace Game
     {
       // Create train template
       var newTrain = new ScheduledTrainBuilder(
-              number: "xxxx",
-              firstDeparture: TimeController.CurrentTime,
-              sheet: RailroadDirection.East)
+              reportingNumber: "xxxx",
+              spawnTime: TimeController.CurrentTime,
+              direction: RailroadDirection.East)
           .HavingMaxSpeed(200)
           .HavingLocomotive()
           .HavingPassengerCars(3)
-          .WithStop(GameController.StationRepository.GetFirst(), track: 1, TimeSpan.FromMinutes(1))
+          .WithStop(GameController.StationRepository.GetFirst(), trackNumber: 1, TimeSpan.FromMinutes(1))
           .WithTransit(TimeSpan.FromSeconds(30))
-          .WithTerminus(GameController.StationRepository.GetFirst(), track: 1)
+          .WithTerminus(GameController.StationRepository.GetFirst(), trackNumber: 1)
           .Build();
       SpawnTrain(newTrain, trackToPut);
     }
@@ -556,7 +556,7 @@ namespace Game
           visits: origin != null ? new List<StationVisit> {origin} : new List<StationVisit>(),
           vehicles: vehicle != null ? new List<Vehicle> {vehicle} : new List<Vehicle> {new Locomotive()},
           isPrototype: false,
-          convertsTo: null);
+          uuid: null);
 
       GameController.ScheduledTrainRepository.AddTrain(newSchedule);
       return newSchedule;
@@ -730,6 +730,7 @@ namespace Game
     [Serializable]
     private class SavedTrainFull
     {
+      private readonly string uuid;
       private readonly SavedNodeReference headsTo;
       private readonly float headPosition;
 
@@ -751,6 +752,7 @@ namespace Game
       public SavedTrainFull(Train.Train train)
       {
         Debug.Log("Saving " + train);
+        uuid = train.Uuid;
         headsTo = new SavedNodeReference(train.HeadsTowards);
         headPosition = train.HeadPosition;
 
@@ -775,6 +777,7 @@ namespace Game
       {
         Train.Train train = ScriptableObject.CreateInstance<Train.Train>();
 
+        train.Uuid = uuid;
         train.HeadsTowards = (Point) headsTo.GetNode();
         train.HeadPosition = headPosition;
 

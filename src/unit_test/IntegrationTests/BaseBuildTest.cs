@@ -34,7 +34,7 @@ namespace IntegrationTests
 
         #region Test
 
-        protected void TestCellTrack(int row, int column, char c)
+        protected void TestCellTrack(int row, int column, char c = '\0')
         {
             var result = c == '\0' ? 0 : TrackDefinition.PossibleTracks[c];
 

@@ -48,7 +48,7 @@ namespace Game.Hud
 					ScoreMessage.text = displayedMessage.Text;
 					ScoreMessage.ForceMeshUpdate();
 					GetComponent<RectTransform>().SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, ScoreMessage.textBounds.extents.x*2 + 20);
-					animationStarted = Time.realtimeSinceStartup;
+					animationStarted = UnityEngine.Time.realtimeSinceStartup;
 				}
 				else
 				{
@@ -64,7 +64,7 @@ namespace Game.Hud
 		private void Fade()
 		{
 			var fadeIn = 5f;
-			var animationTime = Time.realtimeSinceStartup - animationStarted;
+			var animationTime = UnityEngine.Time.realtimeSinceStartup - animationStarted;
 			if (animationTime > fadeIn)
 			{
 				displayedMessage = null;

@@ -3,7 +3,6 @@ using Game.Board;
 using Game.Hud;
 using Game.Railroad;
 using Game.Schedule;
-using Game.Trains;
 using UnityEngine;
 
 namespace InputControl {
@@ -34,7 +33,7 @@ namespace InputControl {
         }
 
         public void SemaphoreLeftClicked(BoardSemaphore boardSemaphore) {
-            if (boardSemaphore.Semaphore.Type == ConnectionType.Allocation) {
+            if (boardSemaphore.Semaphore.Type == Semaphore.SemaphoreType.Manual) {
                 ManualRoutingController.AllocateSemaphore(boardSemaphore.Semaphore);
             } else {
                 switch (boardSemaphore.State) {
@@ -62,7 +61,7 @@ namespace InputControl {
         }
 
         public void SemaphoreRightClicked(BoardSemaphore boardSemaphore) {
-            if (boardSemaphore.Semaphore.Type == ConnectionType.Allocation) {
+            if (boardSemaphore.Semaphore.Type == Semaphore.SemaphoreType.Manual) {
                 ManualRoutingController.DeallocateSemaphore(boardSemaphore.Semaphore);
             } else {
                 RoutingController.DeletePathFromSemaphore(boardSemaphore.Semaphore);

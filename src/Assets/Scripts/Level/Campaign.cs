@@ -4,7 +4,6 @@ using System.Linq;
 using Game.Railroad;
 using Game.Schedule;
 using Game.Time;
-using Game.Util;
 using Game.Contract;
 using NUnit.Framework;
 using UnityEngine;

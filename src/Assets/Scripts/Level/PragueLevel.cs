@@ -14,7 +14,9 @@ namespace Game.Level
     {
         private readonly GameController gameController;
         private bool dialogUp;
-        private readonly HashSet<Train.Train> locomotives = new HashSet<Train.Train>();
+        private readonly HashSet<string> locomotives = new HashSet<string>();
+        private bool trainInfoHintShown;
+        private bool directionHintShown;
 
         public PragueLevel(GameController gameController)
         {
@@ -38,32 +40,59 @@ namespace Game.Level
         {
             gameController.GameBoard.ActivateAll();
             locomotives.Clear();
-            locomotives.Add(gameController.SpawnFreeLocomotive(GameController.StationRepository.GetStationByName("Liben").Tracks[4], RailroadDirection.West));
-            locomotives.Add(gameController.SpawnFreeLocomotive(GameController.StationRepository.GetStationByName("Wilson Station").Tracks[4], RailroadDirection.East));
-            locomotives.Add(gameController.SpawnFreeLocomotive(GameController.StationRepository.GetStationByName("Vrsovice").Tracks[3], RailroadDirection.East));
-            EventManager.StartListening("trainInfoShown", TrainInfoShown, true);
+            locomotives.Add(gameController.SpawnFreeLocomotive(GameController.StationRepository.GetStationByName("Liben").Tracks[4], RailroadDirection.West)?.Uuid);
+            locomotives.Add(gameController.SpawnFreeLocomotive(GameController.StationRepository.GetStationByName("Wilson Station").Tracks[4], RailroadDirection.East)?.Uuid);
+            locomotives.Add(gameController.SpawnFreeLocomotive(GameController.StationRepository.GetStationByName("Vrsovice").Tracks[3], RailroadDirection.East)?.Uuid);
+            StartListening();
+        }
+
+        private void StartListening()
+        {
+            if (!trainInfoHintShown)
+                EventManager.StartListening("trainInfoShown", TrainInfoShown, true);
             EventManager.StartListening("nothingRightClicked", RightClicked, true);
             EventManager.StartListening("routingDisabled", RightClicked, true);
-            EventManager.StartListening("trainDirectionChanged", TrainDirectionChanged, true);
+            if (!directionHintShown)
+                EventManager.StartListening("trainDirectionChanged", TrainDirectionChanged, true);
         }
 
         public LevelDefinitionState Save()
         {
-            throw new System.NotImplementedException();
+            return new SavedPragueLevel(locomotives.ToList(), trainInfoHintShown, directionHintShown);
         }
 
         public void Load(LevelDefinitionState state)
         {
-            throw new System.NotImplementedException();
+            var savedState = (SavedPragueLevel) state;
+            locomotives.UnionWith(savedState.Locomotives);
+            trainInfoHintShown = savedState.TrainInfoHintShown;
+            directionHintShown = savedState.DirectionHintShown;
+            StartListening();
+        }
+
+        [System.Serializable]
+        public class SavedPragueLevel : LevelDefinitionState
+        {
+            public readonly List<string> Locomotives;
+            public readonly bool TrainInfoHintShown;
+            public readonly bool DirectionHintShown;
+
+            public SavedPragueLevel(List<string> locomotives, bool trainInfoHintShown, bool directionHintShown)
+            {
+                Locomotives = locomotives;
+                TrainInfoHintShown = trainInfoHintShown;
+                DirectionHintShown = directionHintShown;
+            }
         }
 
         private void TrainInfoShown(params object[] attributes)
         {
             var train = (Train.Train) attributes[0];
-            if (!locomotives.Contains(train)) return;
+            if (!locomotives.Contains(train.Uuid)) return;
             gameController.DisplayBoardDialog(train.Head.GetBoardNode().GetPosition(), "This is a free locomotive. You can use it for pulling trains with their original locomotive at the opposite end.\n\nRight-click to blank space to hide this hint!");
             dialogUp = true;
             EventManager.StopListening("trainInfoShown", TrainInfoShown);
+            trainInfoHintShown = true;
         }
 
         private void RightClicked(params object[] attributes)
@@ -81,12 +110,13 @@ namespace Game.Level
             if (!(train.Head is Track newHead)) return;
             Node endOfTrain = train.Direction == RailroadDirection.East ? newHead.EndPoints[1] : newHead.EndPoints[0]; 
             if (!(endOfTrain is Semaphore semaphore)) return;
-            var track = gameController.Interlocking.GetPossibleDestinations(semaphore, true).OfType<Track>().FirstOrDefault(t => t.Trains.Any(tr => locomotives.Contains(tr)));
+            var track = gameController.Interlocking.GetPossibleDestinations(semaphore, true).OfType<Track>().FirstOrDefault(t => t.Trains.Any(tr => locomotives.Contains(tr.Uuid)));
             if (track == null) return;
             gameController.DisplayBoardDialog(track.GetBoardNode().GetPosition(), "Use this locomotive for pulling the train, it will go faster. Create shunting route for the locomotive to the occupied track. It will attach to the train automatically.\n\nPress & hold 'Ctrl' to enter shunting mode while creating the route to the occupied track!");
             dialogUp = true;
             train.ChangeDirection();
             EventManager.StopListening("trainDirectionChanged", TrainDirectionChanged);
+            directionHintShown = true;
         }
 
     }

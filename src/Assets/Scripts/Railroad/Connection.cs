@@ -16,6 +16,12 @@ namespace Game.Railroad
             EndToStart,
         }
 
+        /// <summary> Index into <see cref="Speeds"/>. </summary>
+        public enum SpeedType
+        {
+            MaxType = 3
+        }
+
         public int MaxSpeedIdx { get; set; }
 
         public override float MaxSpeed => MaxSpeedKmph / 3.6f;

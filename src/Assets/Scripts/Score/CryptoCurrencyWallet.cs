@@ -59,6 +59,7 @@ namespace Game.Score
             EventManager.StopListening("trainAtTerminus", TrainScheduleFinished);
             EventManager.StopListening("trainDisposed", TrainDisposed);
             EventManager.StopListening("ActiveContractRejected", ActiveContractRejected);
+            EventManager.StopListening("RunThrough", RunThrough);
         }
 
         public bool BuyStation(int boughtStationCount)
@@ -200,7 +201,7 @@ namespace Game.Score
                 return;
             }
 
-            if (train.Schedule == null || train.Schedule.IsPrototype)
+            if (train.Schedule == null || train.Schedule.IsPrototype || train.Schedule.Contract == null)
             {
                 return;
             }
@@ -281,14 +282,14 @@ namespace Game.Score
 
         private IEnumerator NewMessage(Train.Train train, string message)
         {
-            if (train.LastMessageTime + 1.5f > Time.fixedUnscaledTime)
+            if (train.LastMessageTime + 1.5f > UnityEngine.Time.fixedUnscaledTime)
             {
-                train.LastMessageTime = Time.fixedUnscaledTime + 1.5f;
+                train.LastMessageTime = UnityEngine.Time.fixedUnscaledTime + 1.5f;
                 yield return new WaitForSeconds(1.5f);
             }
             else
             {
-                train.LastMessageTime = Time.fixedUnscaledTime;
+                train.LastMessageTime = UnityEngine.Time.fixedUnscaledTime;
             }
             
             var targetNode = train.OccupiedNodes.FirstOrDefault();

@@ -1,9 +1,6 @@
 using System.Collections;
 using Game;
 using Game.Board;
-using Game.Core;
-using Game.PowerNodes;
-using Game.States;
 using NUnit.Framework;
 using UnityEngine;
 using UnityEngine.TestTools;

@@ -1,6 +1,5 @@
 using System;
 using Game.Hud.Menu;
-using Game.Input;
 using Game.Railroad;
 using Game.Schedule;
 using Game.Train;

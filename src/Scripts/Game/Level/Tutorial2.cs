@@ -5,6 +5,7 @@ using Game.Contract;
 using Game.Railroad;
 using Game.Schedule;
 using Game.Time;
+using UnityEngine.Events;
 
 namespace Game.Level
 {
@@ -19,6 +20,10 @@ namespace Game.Level
         
         private readonly Dictionary<string, Station> stations;
         private readonly TimeController timeController;
+        private string listenedEvent;
+        private UnityAction<object[]> listener;
+        private string hintNode;
+        private string hintText;
 
         public Tutorial2(GameController gameController, Schedule.Timetable timetable, NodeRepository nodeRepository, TimeController timeController, Dictionary<string, Station> stations)
         {
@@ -54,21 +59,61 @@ namespace Game.Level
 
             var node = nodeRepository.GetNodeByName("Node:Semaphore:52:4");
             
-            gameController.DisplayBoardDialog(node.GetBoardNode().GetPosition(), "Let's move to a complex scenario. Assume you are going to create a route from Iron Falls to Minestown.\n\nClick this semaphore to start routing!");
+            ShowHint(node, "Let's move to a complex scenario. Assume you are going to create a route from Iron Falls to Minestown.\n\nClick this semaphore to start routing!");
             
-            EventManager.StartListening("nodeClicked", semaphore1Clicked, refire: true);
+            Listen("nodeClicked", semaphore1Clicked);
 
             gameController.CameraController.ResetCamera();
         }
 
         public LevelDefinitionState Save()
         {
-            throw new NotImplementedException();
+            return new SavedTutorial2(listenedEvent, Array.IndexOf(Handlers, listener), hintNode, hintText);
         }
 
         public void Load(LevelDefinitionState state)
         {
-            throw new NotImplementedException();
+            var tutorialState = (SavedTutorial2) state;
+            ShowHint(nodeRepository.GetNodeByName(tutorialState.HintNode), tutorialState.HintText);
+            Listen(tutorialState.ListenedEvent, Handlers[tutorialState.Handler]);
+        }
+
+        // the handlers of the lessons in order; a save keeps which one is awaited
+        private UnityAction<object[]>[] Handlers => new UnityAction<object[]>[]
+        {
+            semaphore1Clicked, pathToAutoblockCreated, path3Created, path4Created, path5Created, routingExited,
+            path6Created, trainStopped, routeBeginFixed, trainInfoShown, routeEndFixed, trainDisposed
+        };
+
+        private void Listen(string eventName, UnityAction<object[]> handler)
+        {
+            listenedEvent = eventName;
+            listener = handler;
+            EventManager.StartListening(eventName, handler, transient: true);
+        }
+
+        private void ShowHint(Node node, string text)
+        {
+            hintNode = node.Name;
+            hintText = text;
+            gameController.DisplayBoardDialog(node.GetBoardNode().GetPosition(), text);
+        }
+
+        [Serializable]
+        public class SavedTutorial2 : LevelDefinitionState
+        {
+            public readonly string ListenedEvent;
+            public readonly int Handler;
+            public readonly string HintNode;
+            public readonly string HintText;
+
+            public SavedTutorial2(string listenedEvent, int handler, string hintNode, string hintText)
+            {
+                ListenedEvent = listenedEvent;
+                Handler = handler;
+                HintNode = hintNode;
+                HintText = hintText;
+            }
         }
 
         private void semaphore1Clicked(object[] args)
@@ -81,9 +126,9 @@ namespace Game.Level
                 EventManager.StopListening("nodeClicked", semaphore1Clicked);
                 
                 node = nodeRepository.GetNodeByName("Node:AutoBlock:40:4");
-                gameController.DisplayBoardDialog(node.GetBoardNode().GetPosition(), "The dashed section is an autoblock. Autoblocks are long tracks (much longer than displayed) split by automatic semaphores to several blocks. You can send another train to autoblock as soon as its first block is free. All trains in one autoblock must go in same direction.\n\nClick anywhere inside this autoblock to finish first part of the route!");
+                ShowHint(node, "The dashed section is an autoblock. Autoblocks are long tracks (much longer than displayed) split by automatic semaphores to several blocks. You can send another train to autoblock as soon as its first block is free. All trains in one autoblock must go in same direction.\n\nClick anywhere inside this autoblock to finish first part of the route!");
 
-                EventManager.StartListening("pathCreated", pathToAutoblockCreated, refire: true);
+                Listen("pathCreated", pathToAutoblockCreated);
             }
         }
 
@@ -99,9 +144,9 @@ namespace Game.Level
                 EventManager.StopListening("pathCreated", pathToAutoblockCreated);
 
                 var node = nodeRepository.GetNodeByName("Node:Track:2:30,4-34,4");
-                gameController.DisplayBoardDialog(node.GetBoardNode().GetPosition(), "Note the highlighted semaphores and tracks. It indicates that routing is still on.\n\nExtend the route by clicking this track!");
+                ShowHint(node, "Note the highlighted semaphores and tracks. It indicates that routing is still on.\n\nExtend the route by clicking this track!");
                 
-                EventManager.StartListening("pathCreated", path3Created, refire: true);
+                Listen("pathCreated", path3Created);
             }
         }
         
@@ -117,9 +162,9 @@ namespace Game.Level
                 EventManager.StopListening("pathCreated", path3Created);
 
                 var node = nodeRepository.GetNodeByName("Node:AutoBlock:21:4");
-                gameController.DisplayBoardDialog(node.GetBoardNode().GetPosition(), "So, you can chain routing commands to speed up route creation.\n\nExtend the route to this autoblock!");
+                ShowHint(node, "So, you can chain routing commands to speed up route creation.\n\nExtend the route to this autoblock!");
                 
-                EventManager.StartListening("pathCreated", path4Created, refire: true);
+                Listen("pathCreated", path4Created);
             }
         }
         
@@ -135,9 +180,9 @@ namespace Game.Level
                 EventManager.StopListening("pathCreated", path4Created);
 
                 var node = nodeRepository.GetNodeByName("Node:Track:2:8,5-15,5");
-                gameController.DisplayBoardDialog(node.GetBoardNode().GetPosition(), "Remember that just one click is needed to extend the route if routing is on. Ignore semaphore acting in opposite direction. Focus on what is highlighted.\n\nExtend the route to this track (#3)! ");
+                ShowHint(node, "Remember that just one click is needed to extend the route if routing is on. Ignore semaphore acting in opposite direction. Focus on what is highlighted.\n\nExtend the route to this track (#3)! ");
                 
-                EventManager.StartListening("pathCreated", path5Created, refire: true);
+                Listen("pathCreated", path5Created);
             }
         }
         
@@ -153,9 +198,9 @@ namespace Game.Level
                 EventManager.StopListening("pathCreated", path5Created);
 
                 var node = nodeRepository.GetNodeByName("Node:Semaphore:15:5");
-                gameController.DisplayBoardDialog(node.GetBoardNode().GetPosition(), "Good! You have created a long route. Note that the semaphores acting in opposite direction switched to a different symbol ('='). Trains ignore them.\n\nRight-click to blank space to exit routing!");
+                ShowHint(node, "Good! You have created a long route. Note that the semaphores acting in opposite direction switched to a different symbol ('='). Trains ignore them.\n\nRight-click to blank space to exit routing!");
                 
-                EventManager.StartListening("routingDisabled", routingExited, refire: true);
+                Listen("routingDisabled", routingExited);
             }
         }
         
@@ -166,9 +211,9 @@ namespace Game.Level
             EventManager.StopListening("routingDisabled", routingExited);
 
             var node = nodeRepository.GetNodeByName("Node:Track:2:3,3-5,3");
-            gameController.DisplayBoardDialog(node.GetBoardNode().GetPosition(), "To start routing again, you have to click the semaphore at the beginning of the subsequent route.\n\nExtend the route to this track (two clicks needed)!");
+            ShowHint(node, "To start routing again, you have to click the semaphore at the beginning of the subsequent route.\n\nExtend the route to this track (two clicks needed)!");
                 
-            EventManager.StartListening("pathCreated", path6Created, refire: true);
+            Listen("pathCreated", path6Created);
         }
         
         private void path6Created(object[] args)
@@ -183,7 +228,7 @@ namespace Game.Level
                 EventManager.StopListening("pathCreated", path6Created);
 
                 var node = nodeRepository.GetNodeByName("Node:Semaphore:15:5");
-                gameController.DisplayBoardDialog(node.GetBoardNode().GetPosition(), "You have finished the route for a train. All tracks, switches and semaphores are set and allocated for the train.\n\nWatch the train approaching the station!");
+                ShowHint(node, "You have finished the route for a train. All tracks, switches and semaphores are set and allocated for the train.\n\nWatch the train approaching the station!");
 
                 var id = $"Os1{100:000}";
                 var approachingTrain = new ScheduledTrainBuilder(id, this.timeController.CurrentTime.Add(TimeSpan.FromSeconds(25)), RailroadDirection.West)
@@ -194,7 +239,7 @@ namespace Game.Level
                     .Build();
                 timetable.AddTrain(approachingTrain);
 
-                EventManager.StartListening("trainStopped", trainStopped, refire: true);
+                Listen("trainStopped", trainStopped);
             }
         }
         
@@ -205,9 +250,9 @@ namespace Game.Level
             EventManager.StopListening("trainStopped", trainStopped);
 
             var node = nodeRepository.GetNodeByName("Node:Semaphore:52:4");
-            gameController.DisplayBoardDialog(node.GetBoardNode().GetPosition(), "Oops, the route is created from a wrong platform (our mistake, we apologize).\n\nFix the route so that the train can leave the station! (Remember what right click does...)");
+            ShowHint(node, "Oops, the route is created from a wrong platform (our mistake, we apologize).\n\nFix the route so that the train can leave the station! (Remember what right click does...)");
                 
-            EventManager.StartListening("pathCreated", routeBeginFixed, refire: true);
+            Listen("pathCreated", routeBeginFixed);
         }
         
         private void routeBeginFixed(object[] args)
@@ -222,9 +267,9 @@ namespace Game.Level
                 EventManager.StopListening("pathCreated", routeBeginFixed);
 
                 var node = nodeRepository.GetNodeByName("Node:Semaphore:15:5");
-                gameController.DisplayBoardDialog(node.GetBoardNode().GetPosition(), "Each train has a timetable. You can see it in train info box that displays after clicking a train.\n\nClick the train to see its details!");
+                ShowHint(node, "Each train has a timetable. You can see it in train info box that displays after clicking a train.\n\nClick the train to see its details!");
                 
-                EventManager.StartListening("trainInfoShown", trainInfoShown, refire: true);
+                Listen("trainInfoShown", trainInfoShown);
             }
         }
         
@@ -235,9 +280,9 @@ namespace Game.Level
             EventManager.StopListening("trainInfoShown", trainInfoShown);
 
             var node = nodeRepository.GetNodeByName("Node:Semaphore:15:5");
-            gameController.DisplayBoardDialog(node.GetBoardNode().GetPosition(), "You can see the stations as well as platform numbers train should stop at. Each stop has given arrival and departure time. You must follow the timetables and route trains to their destinations.\n\nFix the route according to the timetable (hint: platform number matters).");
+            ShowHint(node, "You can see the stations as well as platform numbers train should stop at. Each stop has given arrival and departure time. You must follow the timetables and route trains to their destinations.\n\nFix the route according to the timetable (hint: platform number matters).");
                 
-            EventManager.StartListening("pathCreated", routeEndFixed, refire: true);
+            Listen("pathCreated", routeEndFixed);
         }
         
         private void routeEndFixed(object[] args)
@@ -252,9 +297,9 @@ namespace Game.Level
                 
                 EventManager.StopListening("pathCreated", routeEndFixed);
 
-                gameController.DisplayBoardDialog(node.GetBoardNode().GetPosition(), "You fixed the route. You can watch the train reaching its destination. As the train passes the route, track and semaphores are freed again and ready for another route.\n\nUse buttons in upper right corner to control the speed of time. Try using keys '1', '2' and '3' to cycle through them!");
+                ShowHint(node, "You fixed the route. You can watch the train reaching its destination. As the train passes the route, track and semaphores are freed again and ready for another route.\n\nUse buttons in upper right corner to control the speed of time. Try using keys '1', '2' and '3' to cycle through them!");
                 
-                EventManager.StartListening("trainDisposed", trainDisposed, refire: true);
+                Listen("trainDisposed", trainDisposed);
             }
         }
         

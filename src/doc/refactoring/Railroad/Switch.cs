@@ -167,7 +167,7 @@ namespace Game.Railroad {
         }
 
         public bool ChangeConnectionForward() {
-            if (AllocationState != SwitchAllocationState.FREE) {
+            if (AllocationState != State.Free) {
                 return false;
             }
 
@@ -181,7 +181,7 @@ namespace Game.Railroad {
         }
 
         public bool ChangeConnectionBackward() {
-            if (AllocationState != SwitchAllocationState.FREE) {
+            if (AllocationState != State.Free) {
                 return false;
             }
 

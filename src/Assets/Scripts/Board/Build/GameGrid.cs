@@ -23,6 +23,13 @@ namespace Game.Board.Build
 
 		public void LoadLevel(LevelData levelData)
 		{
+			if (voidCell == null)
+			{
+				voidCell = Instantiate(GridCellPrefab, transform);
+				voidCell.InitCell(0, 0, this);
+				voidCell.gameObject.SetActive(false);
+			}
+
 			HashSet<GridCell> semaphoreCells = new HashSet<GridCell>();
 			cells = new GridCell[levelData.LevelRows][];
 			for (int row = 0; row < levelData.LevelRows; row++)
@@ -66,10 +73,6 @@ namespace Game.Board.Build
 				if (sm.Move(GridDirection.W).HasConnection(GridCell.ConnectionType.Track, GridDirection.E))
 					sm.AddConnection(GridCell.ConnectionType.Track, GridDirection.W);
 			}
-
-			voidCell = Instantiate(GridCellPrefab, transform);
-			voidCell.InitCell(0, 0, this);
-			voidCell.gameObject.SetActive(false);
 		}
 
 		private static GridCell.ContentType DetermineContent(char c, char nextChar)

@@ -125,7 +125,7 @@ namespace Game.Hud
                     if (station.Tracks.ContainsKey(trackId))
                     {
                         var track = station.Tracks[trackId];
-                        TrackButtons[i].interactable = track.Active && track.AllocationState == Track.AllocationStateValue.Free && isRoutingMode;
+                        TrackButtons[i].interactable = track.Active && track.AllocationState == Node.State.Free && isRoutingMode;
                         SetButtonVisibility(TrackButtons[i], true);
                         if (TrackButtons[i].interactable && ScheduledTrain.Visits.First().Track.StationNumber == trackId)
                         {

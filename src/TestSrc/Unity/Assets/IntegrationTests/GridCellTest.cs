@@ -4,7 +4,7 @@ using NUnit.Framework;
 using UnityEngine.TestTools;
 using Game;
 using Game.Board.Build;
-using Game.Railroad.Semaphore;
+using static Game.Railroad.Semaphore;
 
 
 namespace IntegrationTests

@@ -99,7 +99,7 @@ namespace Game
         void Update()
         {
             if (LevelController.CurrentLevel != null &&
-                LevelController.CurrentLevel.ScoringModel == ScoringModel.Score)
+                LevelController.CurrentLevel.ScoringModel == ScoringModel.DECREASING_SCORE)
             {
                 DecreasingScore.UpdateRealTime((int) UnityEngine.Time.fixedTime);
                 if (DecreasingScore.IsGameOver())
@@ -301,7 +301,7 @@ namespace Game
 
         private static string GetSaveName(string saveName)
         {
-            return Path.Combine(Application.persistentDataPath, saveName + ".gd");
+            return System.IO.Path.Combine(Application.persistentDataPath, saveName + ".gd");
         }
 
         public void LoadNextLevel()
@@ -429,7 +429,7 @@ namespace Game
                 return null;
             }
 
-            Track trackWithShunting = Interlocking.GetPossibleDestinations(semaphore).OfType<Track>()
+            Track trackWithShunting = Interlocking.GetPossibleDestinations(semaphore, false).OfType<Track>()
                 .FirstOrDefault(t =>
                 {
                     var sem1 = t.EndPoints[0] as Semaphore;

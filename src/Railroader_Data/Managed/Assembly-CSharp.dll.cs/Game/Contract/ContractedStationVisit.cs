@@ -15,7 +15,7 @@ namespace Game.Contract
             get { return Duration == TimeSpan.Zero; }
         }
 
-        public ContractedStationVisit([NotNull] Station station, bool nonStop, bool isTerminus) :
+        public ContractedStationVisit([NotNull] Station station, bool nonStop, bool isTerminus = false) :
             this(station, nonStop ? TimeSpan.Zero : TrainController.DEFAULT_STOP_DURATION, isTerminus)
         {
         }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Game.Railroad;
-using Game.Scheduling;
 using JetBrains.Annotations;
 using UnityEngine;
 

@@ -2,7 +2,6 @@ using System.Collections;
 using Game;
 using Game.Board;
 using Game.Board.Build;
-using Game.Core;
 using Game.Railroad;
 using NUnit.Framework;
 using UnityEngine;

@@ -1,0 +1,15 @@
+namespace Game.Board
+{
+    public enum VisualState
+    {
+        Normal,
+        Hidden,
+        Selected,
+        PossibleToBuy,
+        HighlightedForBuy,
+        PossibleRouteDestination,
+        HighlightedForRouteDestination,
+        BySpeed,
+        HighlightedBySpeed
+    }
+}

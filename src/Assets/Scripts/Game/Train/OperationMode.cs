@@ -1,0 +1,8 @@
+namespace Game.Train
+{
+    public enum OperationMode
+    {
+        Regular = 0,
+        Shunting
+    }
+}

@@ -1,0 +1,9 @@
+namespace Game.Level
+{
+    public enum ScoringModel
+    {
+        NONE,
+        DECREASING_SCORE,
+        ECONOMY
+    }
+}

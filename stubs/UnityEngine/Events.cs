@@ -1,0 +1,66 @@
+// Stand-in for the Unity engine: UnityEvent and UnityAction; Invoke runs the listeners.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+
+    public delegate void UnityAction<T0>(T0 arg0);
+
+    [Serializable]
+    public abstract class UnityEventBase
+    {
+        private readonly List<Delegate> listeners = new List<Delegate>();
+
+        internal void Add(Delegate listener) => listeners.Add(listener);
+
+        internal void Remove(Delegate listener) => listeners.Remove(listener);
+
+        internal Delegate[] Listeners => listeners.ToArray();
+
+        // Instantiate: the listeners wired on a prefab call the matching objects of the clone
+        internal void CopyListeners(UnityEventBase source, Func<object, object> map)
+        {
+            foreach (var listener in source.listeners)
+            {
+                var target = map(listener.Target);
+                listeners.Add(ReferenceEquals(target, listener.Target)
+                    ? listener
+                    : Delegate.CreateDelegate(listener.GetType(), target, listener.Method));
+            }
+        }
+    }
+
+    [Serializable]
+    public class UnityEvent : UnityEventBase
+    {
+        public void AddListener(UnityAction call) => Add(call);
+
+        public void RemoveListener(UnityAction call) => Remove(call);
+
+        public void Invoke()
+        {
+            foreach (UnityAction listener in Listeners)
+            {
+                listener();
+            }
+        }
+    }
+
+    [Serializable]
+    public class UnityEvent<T0> : UnityEventBase
+    {
+        public void AddListener(UnityAction<T0> call) => Add(call);
+
+        public void RemoveListener(UnityAction<T0> call) => Remove(call);
+
+        public void Invoke(T0 arg0)
+        {
+            foreach (UnityAction<T0> listener in Listeners)
+            {
+                listener(arg0);
+            }
+        }
+    }
+}
