@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine: scene loading; scene "X" is built by the game's own public static class XScene.Build().
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 
@@ -43,17 +44,14 @@ namespace UnityEngine.SceneManagement
             Engine.AwakeAndStartAll();
         }
 
+        // in the loaded assemblies; else in those they (and the entry assembly) reference; else in those beside them
         private static MethodInfo FindBuilder(string typeName)
         {
             var searched = new HashSet<Assembly>();
-            while (true)
+            foreach (var load in new Action[] { () => { }, LoadReferences, LoadAssembliesBeside })
             {
-                var assemblies = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic && searched.Add(a)).ToList();
-                if (assemblies.Count == 0)
-                {
-                    return null;
-                }
-                foreach (var assembly in assemblies)
+                load();
+                foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic && searched.Add(a)))
                 {
                     var builder = assembly.GetExportedTypes()
                         .Where(t => t.Name == typeName && t.IsAbstract && t.IsSealed)
@@ -64,18 +62,42 @@ namespace UnityEngine.SceneManagement
                         return builder;
                     }
                 }
-                // not loaded yet: load what the loaded assemblies reference
-                foreach (var reference in assemblies.Append(Assembly.GetEntryAssembly()).Where(a => a != null).SelectMany(a => a.GetReferencedAssemblies()).ToList())
+            }
+            return null;
+        }
+
+        private static void LoadReferences()
+        {
+            var references = AppDomain.CurrentDomain.GetAssemblies().Append(Assembly.GetEntryAssembly())
+                .Where(a => a != null).SelectMany(a => a.GetReferencedAssemblies()).ToList();
+            foreach (var reference in references)
+            {
+                Load(() => Assembly.Load(reference));
+            }
+        }
+
+        // a host that names no type of the game does not reference it, though it lies beside it
+        private static void LoadAssembliesBeside()
+        {
+            var loaded = new HashSet<string>(AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetName().Name));
+            foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll"))
+            {
+                if (!loaded.Contains(Path.GetFileNameWithoutExtension(file)))
                 {
-                    try
-                    {
-                        Assembly.Load(reference);
-                    }
-                    catch (Exception)
-                    {
-                        // an assembly that cannot be loaded holds no scene builder
-                    }
+                    Load(() => Assembly.LoadFrom(file));
                 }
+            }
+        }
+
+        private static void Load(Action load)
+        {
+            try
+            {
+                load();
+            }
+            catch (Exception)
+            {
+                // not a loadable assembly: it holds no scene builder
             }
         }
     }

@@ -43,10 +43,28 @@ namespace TMPro
         [SerializeField]
         private List<OptionData> m_Options = new List<OptionData>();
 
+        [SerializeField]
+        private int m_Value;
+
         [field: SerializeField]
-        public int value { get; set; }
+        public UnityEngine.Events.UnityEvent<int> onValueChanged { get; set; } = new UnityEngine.Events.UnityEvent<int>();
 
         public List<OptionData> options => m_Options;
+
+        // as in Unity, a change of value (kept within the options) calls the listeners
+        public int value
+        {
+            get => m_Value;
+            set
+            {
+                if (value == m_Value || m_Options.Count == 0)
+                {
+                    return;
+                }
+                m_Value = Math.Clamp(value, 0, m_Options.Count - 1);
+                onValueChanged.Invoke(m_Value);
+            }
+        }
 
         [Serializable]
         public class OptionData

@@ -49,8 +49,26 @@ namespace UnityEngine.UI
 
     public class Toggle : Selectable
     {
+        [SerializeField]
+        private bool m_IsOn;
+
         [field: SerializeField]
-        public bool isOn { get; set; }
+        public Events.UnityEvent<bool> onValueChanged { get; set; } = new Events.UnityEvent<bool>();
+
+        // as in Unity, a change of value calls the listeners
+        public bool isOn
+        {
+            get => m_IsOn;
+            set
+            {
+                if (m_IsOn == value)
+                {
+                    return;
+                }
+                m_IsOn = value;
+                onValueChanged.Invoke(value);
+            }
+        }
     }
 
     public class Slider : Selectable

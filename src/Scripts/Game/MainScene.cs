@@ -167,7 +167,7 @@ namespace Game
             ContractDetails(gameController, gameController.DetailPanel, destination);
             StationInfo(gameController, gameController.DetailPanel, prefabs);
 
-            gameController.GameButtons = GameButtons(gameController, canvas, prefabs);
+            gameController.GameButtons = GameButtons(gameController, canvas);
             gameController.ContractsPanel = ContractsPanel(gameController, canvas, destination, prefabs);
             gameController.GameButtons.ContractsPanel = gameController.ContractsPanel;
             gameController.GameButtons.TrainsPanel = TrainsPanel(gameController, canvas, prefabs);
@@ -326,7 +326,7 @@ namespace Game
             timeline.TrainVisitPrefab = visit;
         }
 
-        private static GameButtons GameButtons(GameController gameController, Transform canvas, Transform prefabs)
+        private static GameButtons GameButtons(GameController gameController, Transform canvas)
         {
             var buttons = NewPanel<GameButtons>(canvas, "Game Buttons");
             buttons.GameController = gameController;

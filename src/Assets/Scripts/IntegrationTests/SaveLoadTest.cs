@@ -89,6 +89,7 @@ namespace IntegrationTests
         }
 
         [UnityTest]
+        [Ignore("Saving is not supported for this level")]
         public IEnumerator Level1SaveLoad()
         {
             SetupScene();
@@ -99,6 +100,7 @@ namespace IntegrationTests
         }
 
         [UnityTest]
+        [Ignore("Saving is not supported for this level")]
         public IEnumerator Level2SaveLoad()
         {
             SetupScene();

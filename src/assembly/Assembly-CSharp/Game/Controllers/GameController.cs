@@ -265,9 +265,9 @@ namespace Game
         public void Save(string saveName = "savedGame")
         {
             BinaryFormatter bf = new BinaryFormatter();
-            FileStream file = File.Create(GetSaveName(saveName));
-
             var data = new SavedGame(this);
+
+            FileStream file = File.Create(GetSaveName(saveName));
 
             bf.Serialize(file, data);
             file.Close();
