@@ -51,11 +51,8 @@ namespace Game {
 
             public ResearchItem Load() {
                 ResearchItem researchItem = ResearchIndex[id];
-                int savedPointsNeeded = points == pointsNeeded ? pointsNeeded : researchItem.PointsNeeded;
-                ResearchItem item =
-                    new ResearchItem(id, researchItem.Category, researchItem.Research, researchItem.Title,
-                        researchItem.Description, savedPointsNeeded, researchItem.Value) {Points = points};
-                return item;
+                researchItem.Points = points == pointsNeeded ? researchItem.PointsNeeded : points;
+                return researchItem;
             }
 
             public void DumpOriginal() {

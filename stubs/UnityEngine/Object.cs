@@ -4,7 +4,6 @@ using System.Linq;
 
 namespace UnityEngine
 {
-#pragma warning disable CS0660, CS0661 // Unity compares with ==, Equals stays reference equality
     public class Object
     {
         private string objectName;
@@ -39,6 +38,11 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object x, Object y) => !(x == y);
+
+        // as in Unity: a destroyed object equals null
+        public override bool Equals(object other) => (other == null || other is Object) && this == other as Object;
+
+        public override int GetHashCode() => base.GetHashCode();
 
         public static implicit operator bool(Object exists) => !IsNull(exists);
 
@@ -90,7 +94,6 @@ namespace UnityEngine
             return null;
         }
     }
-#pragma warning restore CS0660, CS0661
 
     public class ScriptableObject : Object
     {

@@ -115,6 +115,12 @@ namespace Game
             }
         }
 
+        /// <summary> Forgets the bought stations, which belong to the level left. </summary>
+        public void Clear()
+        {
+            BoughtStations.Clear();
+        }
+
         public void SetTypeToBuy(TypeToBuy typeToBuy)
         {
             SwitchFromBuyMode();

@@ -44,7 +44,10 @@ namespace Game
         public LevelInstance LoadLevelFromFile(string levelName)
         {
             if (CurrentLevel != null)
+            {
                 GameController.ClearBoard();
+                GameController.BuyController.Clear();
+            }
 
             var levelData = LevelData.LoadLevelResource(levelName);
             GameGrid.LoadLevel(levelData);

@@ -112,7 +112,7 @@ namespace Game.Railroad
             }
 
             pathToNextSemaphore
-                .Where(node => node.AllocationState == Node.State.Allocated)
+                .Where(node => node.AllocationState == Node.State.Allocated || node is Semaphore passed && !passed.IsActing)
                 .ForEach(node => node.AllocationState = Node.State.Free);
 
             pathToNextSemaphore

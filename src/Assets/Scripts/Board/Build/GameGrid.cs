@@ -636,7 +636,7 @@ namespace Game.Board.Build
 					break;
 				}
 
-				if (bufferCell.IsSwitch() && !bufferCell.CanBulldozeSwitch())
+				if (!bufferCell.IsSemaphore() && !bufferCell.CanBulldozeSwitch())
 				{
 					return;
 				}
