@@ -16,10 +16,7 @@ namespace Game.Level
         private readonly NodeRepository nodeRepository;
         private readonly TimeController timeController;
         private string step = string.Empty;
-        private string listenedEvent;
-        private UnityAction<object[]> listener;
-        private string hintNode;
-        private string hintText;
+        private readonly TutorialProgress progress;
 
         public Tutorial1(GameController gameController, LevelController levelController,
             Interlocking interlocking, NodeRepository nodeRepository, TimeController timeController)
@@ -29,6 +26,7 @@ namespace Game.Level
             this.interlocking = interlocking;
             this.nodeRepository = nodeRepository;
             this.timeController = timeController;
+            progress = new TutorialProgress(gameController, nodeRepository, Handlers);
         }
 
         public string Name => "tutorial1";
@@ -57,22 +55,19 @@ namespace Game.Level
             var node1 = nodeRepository.GetNodeByName("Node:Semaphore:4:3");
             var node2 = nodeRepository.GetNodeByName("Node:Track:2:13,3-18,3");
             interlocking.CreatePath((Semaphore) node1, (Connection) node2, false);
-            ShowHint(node1, "This is a semaphore acting in eastward direction. Train runs until semaphores in its direction are green and route is reserved (tracks have green color).\n\nFast-fast forward (key '3') until the train stops at the next semaphore!");
-            Listen("trainStoppedAtSemaphore", trainStoppedAtSemaphore);
+            progress.ShowHint(node1, "This is a semaphore acting in eastward direction. Train runs until semaphores in its direction are green and route is reserved (tracks have green color).\n\nFast-fast forward (key '3') until the train stops at the next semaphore!");
+            progress.Listen("trainStoppedAtSemaphore", trainStoppedAtSemaphore);
             step = "stopAtSemaphore";
         }
 
         public LevelDefinitionState Save()
         {
-            return new SavedTutorial1(step, listenedEvent, Array.IndexOf(Handlers, listener), hintNode, hintText);
+            return progress.Save(step);
         }
 
         public void Load(LevelDefinitionState state)
         {
-            var tutorialState = (SavedTutorial1) state;
-            step = tutorialState.Step;
-            ShowHint(nodeRepository.GetNodeByName(tutorialState.HintNode), tutorialState.HintText);
-            Listen(tutorialState.ListenedEvent, Handlers[tutorialState.Handler]);
+            step = progress.Load(state);
         }
 
         // the handlers of the lessons in order; a save keeps which one is awaited
@@ -81,39 +76,6 @@ namespace Game.Level
             trainStoppedAtSemaphore, nodeClicked, pathCreated, trainDisposed, createdC2E1, deletedW1C2, deletedC2E2,
             createdE1C1, deletedE1C1
         };
-
-        private void Listen(string eventName, UnityAction<object[]> handler)
-        {
-            listenedEvent = eventName;
-            listener = handler;
-            EventManager.StartListening(eventName, handler, true);
-        }
-
-        private void ShowHint(Node node, string text)
-        {
-            hintNode = node.Name;
-            hintText = text;
-            gameController.DisplayBoardDialog(node.GetBoardNode().GetPosition(), text);
-        }
-
-        [Serializable]
-        public class SavedTutorial1 : LevelDefinitionState
-        {
-            public readonly string Step;
-            public readonly string ListenedEvent;
-            public readonly int Handler;
-            public readonly string HintNode;
-            public readonly string HintText;
-
-            public SavedTutorial1(string step, string listenedEvent, int handler, string hintNode, string hintText)
-            {
-                Step = step;
-                ListenedEvent = listenedEvent;
-                Handler = handler;
-                HintNode = hintNode;
-                HintText = hintText;
-            }
-        }
 
         private void LoadLevel1()
         {
@@ -128,10 +90,10 @@ namespace Game.Level
                 timeController.TimeNormal();
                 EventManager.StopListening("trainStoppedAtSemaphore", trainStoppedAtSemaphore);
                 var node1 = nodeRepository.GetNodeByName("Node:Semaphore:18:3");
-                ShowHint(node1,
+                progress.ShowHint(node1,
                     "To create next part of the route, click this semaphore first!");
                 step = "selectTrack";
-                Listen("nodeClicked", nodeClicked);
+                progress.Listen("nodeClicked", nodeClicked);
             }
         }
 
@@ -142,10 +104,10 @@ namespace Game.Level
             {
                 timeController.TimeNormal();
                 var node1 = nodeRepository.GetNodeByName("Node:Track:2:28,3-33,3");
-                ShowHint(node1, "You can see one possible destination being highlighted.\n\nClick this track to finish the route!");
+                progress.ShowHint(node1, "You can see one possible destination being highlighted.\n\nClick this track to finish the route!");
                 step = "switchNote";
                 EventManager.StopListening("nodeClicked", nodeClicked);
-                Listen("pathCreated", pathCreated);
+                progress.Listen("pathCreated", pathCreated);
             }
         }
 
@@ -159,9 +121,9 @@ namespace Game.Level
                 timeController.TimeNormal();
                 EventManager.StopListening("pathCreated", pathCreated);
                 var node1 = nodeRepository.GetNodeByName("Node:Track:2:28,3-33,3");
-                ShowHint(node1, "Great! You created the route, the semaphore is green and the train is moving on again. Note that you do not have to operate switches - they are set automatically.\n\nWait until the train leaves the board!");
+                progress.ShowHint(node1, "Great! You created the route, the semaphore is green and the train is moving on again. Note that you do not have to operate switches - they are set automatically.\n\nWait until the train leaves the board!");
                 step = "delete1";
-                Listen("trainDisposed", trainDisposed);
+                progress.Listen("trainDisposed", trainDisposed);
             }
         }
 
@@ -169,11 +131,11 @@ namespace Game.Level
         {
             timeController.TimeNormal();
             EventManager.StopListening("trainDisposed", trainDisposed);
-            ShowHint(
+            progress.ShowHint(
                 nodeRepository.GetNodeByName("Node:Semaphore:18:2"),
                 "Create route from Central platform #2 to East End platform #1!");
             step = "createC2E1";
-            Listen("pathCreated", createdC2E1);
+            progress.Listen("pathCreated", createdC2E1);
         }
 
         private void createdC2E1(params object[] args)
@@ -194,9 +156,9 @@ namespace Game.Level
                 interlocking.CreatePath((Semaphore) node37, (Connection) node38, false);
                 //show dialog here
                 var node = nodeRepository.GetNodeByName("Node:Semaphore:4:3");
-                ShowHint(node,
+                progress.ShowHint(node,
                     "Assume this route was created by mistake and you want to delete it.\n\nRight-click this semaphore to delete first section of the route");
-                Listen("nodeRightClicked", deletedW1C2);
+                progress.Listen("nodeRightClicked", deletedW1C2);
             }
         }
 
@@ -208,10 +170,10 @@ namespace Game.Level
                 EventManager.StopListening("nodeRightClicked", deletedW1C2);
                 timeController.TimeNormal();
                 var node1 = nodeRepository.GetNodeByName("Node:Semaphore:18:2");
-                ShowHint(node1,
+                progress.ShowHint(node1,
                     "Well, first section of the route is deleted. Right-click always deletes subsequent section of the route.\n\nRight-click this semaphore to delete rest of the route!");
                 step = "deleted";
-                Listen("nodeRightClicked", deletedC2E2);
+                progress.Listen("nodeRightClicked", deletedC2E2);
             }
         }
 
@@ -222,11 +184,11 @@ namespace Game.Level
             {
                 timeController.TimeNormal();
                 EventManager.StopListening("nodeRightClicked", deletedC2E2);
-                ShowHint(
+                progress.ShowHint(
                     nodeRepository.GetNodeByName("Node:Track:2:28,3-33,3"),
                     "Create route from East End platform #1 to Central platform #1!");
                 step = "createE1C1";
-                Listen("pathCreated", createdE1C1);
+                progress.Listen("pathCreated", createdE1C1);
             }
         }
 
@@ -240,9 +202,9 @@ namespace Game.Level
                 timeController.TimeNormal();
                 EventManager.StopListening("pathCreated", createdE1C1);
                 var node = nodeRepository.GetNodeByName("Node:Track:2:13,3-18,3");
-                ShowHint(node, "Great! Now delete it!");
+                progress.ShowHint(node, "Great! Now delete it!");
                 step = "deleteE1C1";
-                Listen("nodeRightClicked", deletedE1C1);
+                progress.Listen("nodeRightClicked", deletedE1C1);
             }
         }
 

@@ -20,10 +20,7 @@ namespace Game.Level
         
         private readonly Dictionary<string, Station> stations;
         private readonly TimeController timeController;
-        private string listenedEvent;
-        private UnityAction<object[]> listener;
-        private string hintNode;
-        private string hintText;
+        private readonly TutorialProgress progress;
 
         public Tutorial2(GameController gameController, Schedule.Timetable timetable, NodeRepository nodeRepository, TimeController timeController, Dictionary<string, Station> stations)
         {
@@ -32,6 +29,7 @@ namespace Game.Level
             this.timetable = timetable;
             this.nodeRepository = nodeRepository;
             this.stations = stations;
+            progress = new TutorialProgress(gameController, nodeRepository, Handlers);
         }
 
         public List<ScheduledTrain> CreateTimetable(Dictionary<string, Station> stations)
@@ -59,23 +57,21 @@ namespace Game.Level
 
             var node = nodeRepository.GetNodeByName("Node:Semaphore:52:4");
             
-            ShowHint(node, "Let's move to a complex scenario. Assume you are going to create a route from Iron Falls to Minestown.\n\nClick this semaphore to start routing!");
+            progress.ShowHint(node, "Let's move to a complex scenario. Assume you are going to create a route from Iron Falls to Minestown.\n\nClick this semaphore to start routing!");
             
-            Listen("nodeClicked", semaphore1Clicked);
+            progress.Listen("nodeClicked", semaphore1Clicked);
 
             gameController.CameraController.ResetCamera();
         }
 
         public LevelDefinitionState Save()
         {
-            return new SavedTutorial2(listenedEvent, Array.IndexOf(Handlers, listener), hintNode, hintText);
+            return progress.Save(null);
         }
 
         public void Load(LevelDefinitionState state)
         {
-            var tutorialState = (SavedTutorial2) state;
-            ShowHint(nodeRepository.GetNodeByName(tutorialState.HintNode), tutorialState.HintText);
-            Listen(tutorialState.ListenedEvent, Handlers[tutorialState.Handler]);
+            progress.Load(state);
         }
 
         // the handlers of the lessons in order; a save keeps which one is awaited
@@ -84,37 +80,6 @@ namespace Game.Level
             semaphore1Clicked, pathToAutoblockCreated, path3Created, path4Created, path5Created, routingExited,
             path6Created, trainStopped, routeBeginFixed, trainInfoShown, routeEndFixed, trainDisposed
         };
-
-        private void Listen(string eventName, UnityAction<object[]> handler)
-        {
-            listenedEvent = eventName;
-            listener = handler;
-            EventManager.StartListening(eventName, handler, transient: true);
-        }
-
-        private void ShowHint(Node node, string text)
-        {
-            hintNode = node.Name;
-            hintText = text;
-            gameController.DisplayBoardDialog(node.GetBoardNode().GetPosition(), text);
-        }
-
-        [Serializable]
-        public class SavedTutorial2 : LevelDefinitionState
-        {
-            public readonly string ListenedEvent;
-            public readonly int Handler;
-            public readonly string HintNode;
-            public readonly string HintText;
-
-            public SavedTutorial2(string listenedEvent, int handler, string hintNode, string hintText)
-            {
-                ListenedEvent = listenedEvent;
-                Handler = handler;
-                HintNode = hintNode;
-                HintText = hintText;
-            }
-        }
 
         private void semaphore1Clicked(object[] args)
         {
@@ -126,9 +91,9 @@ namespace Game.Level
                 EventManager.StopListening("nodeClicked", semaphore1Clicked);
                 
                 node = nodeRepository.GetNodeByName("Node:AutoBlock:40:4");
-                ShowHint(node, "The dashed section is an autoblock. Autoblocks are long tracks (much longer than displayed) split by automatic semaphores to several blocks. You can send another train to autoblock as soon as its first block is free. All trains in one autoblock must go in same direction.\n\nClick anywhere inside this autoblock to finish first part of the route!");
+                progress.ShowHint(node, "The dashed section is an autoblock. Autoblocks are long tracks (much longer than displayed) split by automatic semaphores to several blocks. You can send another train to autoblock as soon as its first block is free. All trains in one autoblock must go in same direction.\n\nClick anywhere inside this autoblock to finish first part of the route!");
 
-                Listen("pathCreated", pathToAutoblockCreated);
+                progress.Listen("pathCreated", pathToAutoblockCreated);
             }
         }
 
@@ -144,9 +109,9 @@ namespace Game.Level
                 EventManager.StopListening("pathCreated", pathToAutoblockCreated);
 
                 var node = nodeRepository.GetNodeByName("Node:Track:2:30,4-34,4");
-                ShowHint(node, "Note the highlighted semaphores and tracks. It indicates that routing is still on.\n\nExtend the route by clicking this track!");
+                progress.ShowHint(node, "Note the highlighted semaphores and tracks. It indicates that routing is still on.\n\nExtend the route by clicking this track!");
                 
-                Listen("pathCreated", path3Created);
+                progress.Listen("pathCreated", path3Created);
             }
         }
         
@@ -162,9 +127,9 @@ namespace Game.Level
                 EventManager.StopListening("pathCreated", path3Created);
 
                 var node = nodeRepository.GetNodeByName("Node:AutoBlock:21:4");
-                ShowHint(node, "So, you can chain routing commands to speed up route creation.\n\nExtend the route to this autoblock!");
+                progress.ShowHint(node, "So, you can chain routing commands to speed up route creation.\n\nExtend the route to this autoblock!");
                 
-                Listen("pathCreated", path4Created);
+                progress.Listen("pathCreated", path4Created);
             }
         }
         
@@ -180,9 +145,9 @@ namespace Game.Level
                 EventManager.StopListening("pathCreated", path4Created);
 
                 var node = nodeRepository.GetNodeByName("Node:Track:2:8,5-15,5");
-                ShowHint(node, "Remember that just one click is needed to extend the route if routing is on. Ignore semaphore acting in opposite direction. Focus on what is highlighted.\n\nExtend the route to this track (#3)! ");
+                progress.ShowHint(node, "Remember that just one click is needed to extend the route if routing is on. Ignore semaphore acting in opposite direction. Focus on what is highlighted.\n\nExtend the route to this track (#3)! ");
                 
-                Listen("pathCreated", path5Created);
+                progress.Listen("pathCreated", path5Created);
             }
         }
         
@@ -198,9 +163,9 @@ namespace Game.Level
                 EventManager.StopListening("pathCreated", path5Created);
 
                 var node = nodeRepository.GetNodeByName("Node:Semaphore:15:5");
-                ShowHint(node, "Good! You have created a long route. Note that the semaphores acting in opposite direction switched to a different symbol ('='). Trains ignore them.\n\nRight-click to blank space to exit routing!");
+                progress.ShowHint(node, "Good! You have created a long route. Note that the semaphores acting in opposite direction switched to a different symbol ('='). Trains ignore them.\n\nRight-click to blank space to exit routing!");
                 
-                Listen("routingDisabled", routingExited);
+                progress.Listen("routingDisabled", routingExited);
             }
         }
         
@@ -211,9 +176,9 @@ namespace Game.Level
             EventManager.StopListening("routingDisabled", routingExited);
 
             var node = nodeRepository.GetNodeByName("Node:Track:2:3,3-5,3");
-            ShowHint(node, "To start routing again, you have to click the semaphore at the beginning of the subsequent route.\n\nExtend the route to this track (two clicks needed)!");
+            progress.ShowHint(node, "To start routing again, you have to click the semaphore at the beginning of the subsequent route.\n\nExtend the route to this track (two clicks needed)!");
                 
-            Listen("pathCreated", path6Created);
+            progress.Listen("pathCreated", path6Created);
         }
         
         private void path6Created(object[] args)
@@ -228,7 +193,7 @@ namespace Game.Level
                 EventManager.StopListening("pathCreated", path6Created);
 
                 var node = nodeRepository.GetNodeByName("Node:Semaphore:15:5");
-                ShowHint(node, "You have finished the route for a train. All tracks, switches and semaphores are set and allocated for the train.\n\nWatch the train approaching the station!");
+                progress.ShowHint(node, "You have finished the route for a train. All tracks, switches and semaphores are set and allocated for the train.\n\nWatch the train approaching the station!");
 
                 var id = $"Os1{100:000}";
                 var approachingTrain = new ScheduledTrainBuilder(id, this.timeController.CurrentTime.Add(TimeSpan.FromSeconds(25)), RailroadDirection.West)
@@ -239,7 +204,7 @@ namespace Game.Level
                     .Build();
                 timetable.AddTrain(approachingTrain);
 
-                Listen("trainStopped", trainStopped);
+                progress.Listen("trainStopped", trainStopped);
             }
         }
         
@@ -250,9 +215,9 @@ namespace Game.Level
             EventManager.StopListening("trainStopped", trainStopped);
 
             var node = nodeRepository.GetNodeByName("Node:Semaphore:52:4");
-            ShowHint(node, "Oops, the route is created from a wrong platform (our mistake, we apologize).\n\nFix the route so that the train can leave the station! (Remember what right click does...)");
+            progress.ShowHint(node, "Oops, the route is created from a wrong platform (our mistake, we apologize).\n\nFix the route so that the train can leave the station! (Remember what right click does...)");
                 
-            Listen("pathCreated", routeBeginFixed);
+            progress.Listen("pathCreated", routeBeginFixed);
         }
         
         private void routeBeginFixed(object[] args)
@@ -267,9 +232,9 @@ namespace Game.Level
                 EventManager.StopListening("pathCreated", routeBeginFixed);
 
                 var node = nodeRepository.GetNodeByName("Node:Semaphore:15:5");
-                ShowHint(node, "Each train has a timetable. You can see it in train info box that displays after clicking a train.\n\nClick the train to see its details!");
+                progress.ShowHint(node, "Each train has a timetable. You can see it in train info box that displays after clicking a train.\n\nClick the train to see its details!");
                 
-                Listen("trainInfoShown", trainInfoShown);
+                progress.Listen("trainInfoShown", trainInfoShown);
             }
         }
         
@@ -280,9 +245,9 @@ namespace Game.Level
             EventManager.StopListening("trainInfoShown", trainInfoShown);
 
             var node = nodeRepository.GetNodeByName("Node:Semaphore:15:5");
-            ShowHint(node, "You can see the stations as well as platform numbers train should stop at. Each stop has given arrival and departure time. You must follow the timetables and route trains to their destinations.\n\nFix the route according to the timetable (hint: platform number matters).");
+            progress.ShowHint(node, "You can see the stations as well as platform numbers train should stop at. Each stop has given arrival and departure time. You must follow the timetables and route trains to their destinations.\n\nFix the route according to the timetable (hint: platform number matters).");
                 
-            Listen("pathCreated", routeEndFixed);
+            progress.Listen("pathCreated", routeEndFixed);
         }
         
         private void routeEndFixed(object[] args)
@@ -297,9 +262,9 @@ namespace Game.Level
                 
                 EventManager.StopListening("pathCreated", routeEndFixed);
 
-                ShowHint(node, "You fixed the route. You can watch the train reaching its destination. As the train passes the route, track and semaphores are freed again and ready for another route.\n\nUse buttons in upper right corner to control the speed of time. Try using keys '1', '2' and '3' to cycle through them!");
+                progress.ShowHint(node, "You fixed the route. You can watch the train reaching its destination. As the train passes the route, track and semaphores are freed again and ready for another route.\n\nUse buttons in upper right corner to control the speed of time. Try using keys '1', '2' and '3' to cycle through them!");
                 
-                Listen("trainDisposed", trainDisposed);
+                progress.Listen("trainDisposed", trainDisposed);
             }
         }
         
