@@ -194,11 +194,6 @@ namespace Game
             gameController.DecreasingScore.ScoreInfo = scoreInfo;
             gameController.LevelController.Wallet.ScoreInfo = scoreInfo;
 
-            var hoverPanel = NewPanel<HoverPanel>(canvas, "Hover Panel");
-            hoverPanel.Panel = NewUi(hoverPanel.transform, "Panel").gameObject;
-            hoverPanel.Text = NewText(hoverPanel.Panel.transform, "Text");
-            hoverPanel.Canvas = canvas.GetComponent<Canvas>();
-
             var pause = NewPanel<PauseController>(canvas, "Pause Controller");
             pause.GameController = gameController;
             pause.TimeController = gameController.TimeController;
