@@ -30,6 +30,8 @@ namespace IntegrationTests
             yield return null;
             var clock = GameController.TimeController;
             var start = clock.CurrentTime;
+            GameController.InputController.PauseController.TogglePauseMenu();
+            Click("Canvas/Pause Controller/Pause Menu/Resume");
             yield return null;
             Assert.AreEqual("campaign", GameController.LevelController.CurrentLevel.Name);
             Assert.AreEqual(start, clock.CurrentTime, "the campaign waits for its first train");
@@ -106,23 +108,76 @@ namespace IntegrationTests
         {
             SetupScene();
             GameController.LevelController.LoadLevelFromFile("tutorial1");
-            yield return null;
+            GameController.TimeController.TimeFaster();
+            while (!Hint().StartsWith("To create next part"))
+            {
+                yield return null;
+            }
+
             var pause = GameController.InputController.PauseController;
             pause.TogglePauseMenu();
             Click("Canvas/Pause Controller/Pause Menu/Save");
             var saved = GameController.TimeController.CurrentTime;
+            var states = NodeStates();
             Assert.IsTrue(pause.LoadButton.interactable);
             Click("Canvas/Pause Controller/Pause Menu/Resume");
 
-            Routing.SemaphoreRightClicked(GetBoardSemaphore(3, 4));
-            Assert.AreEqual(Node.State.Free, NodeNamed("Node:Track:2:13,3-18,3").AllocationState);
+            Routing.SemaphoreLeftClicked(GetBoardSemaphore(3, 18));
+            Routing.TrackLeftClicked(BoardTrackNamed("Node:Track:2:28,3-33,3"));
             yield return null;
 
             pause.TogglePauseMenu();
             Click("Canvas/Pause Controller/Pause Menu/Load");
             Assert.AreEqual(saved, GameController.TimeController.CurrentTime);
-            Assert.AreEqual(Node.State.Allocated, NodeNamed("Node:Track:2:13,3-18,3").AllocationState);
+            CollectionAssert.AreEquivalent(states, NodeStates());
             Assert.IsFalse(pause.PauseMenu.activeSelf);
+
+            Routing.SemaphoreLeftClicked(GetBoardSemaphore(3, 18));
+            Routing.TrackLeftClicked(BoardTrackNamed("Node:Track:2:28,3-33,3"));
+            StringAssert.StartsWith("Great! You created the route", Hint());
+            while (!Hint().StartsWith("Create route from Central platform #2"))
+            {
+                yield return null;
+            }
+        }
+
+        [UnityTest]
+        public IEnumerator SaveLoadKeepsSharedAndShuntingRoutes()
+        {
+            SetupScene();
+            var interlocking = GameController.Interlocking;
+            interlocking.CreatePath((Semaphore) NodeNamed("Node:Semaphore:20:2"), (Track) NodeNamed("Node:Track:2:22,2-31,2"), false);
+            Pass("Node:Semaphore:20:2", "Node:Track:2:20,2-22,2", "Node:Switch:22:2");
+            interlocking.CreatePath((Semaphore) NodeNamed("Node:Semaphore:24:3"), (Track) NodeNamed("Node:Track:2:15,2-20,2"), false);
+            Pass("Node:Semaphore:24:3", "Node:Track:3:22,2-24,3", "Node:Switch:22:2");
+            var states = NodeStates();
+            SaveLoad();
+            CollectionAssert.AreEquivalent(states, NodeStates());
+
+            GameController.LevelController.LoadLevelFromFile("shuntingTest");
+            var central = StationRepository.GetStationByName("Central");
+            GameController.Timetable.AddTrain(new ScheduledTrainBuilder("Os 1000", new TimeSpan(8, 0, 0), RailroadDirection.East)
+                .WithStop(central, 2).HavingLocomotive().Build());
+            yield return null;
+            GameController.SpawnFreeLocomotive(central.Tracks[2], RailroadDirection.West);
+            yield return null;
+            const string track = "Node:Track:2:8,2-13,2";
+            Assert.IsNotNull(interlocking.CreatePath((Semaphore) NodeNamed("Node:Semaphore:6:2"), (Track) NodeNamed(track), true));
+            SaveLoad();
+            Assert.AreEqual(Node.State.Shunting, NodeNamed(track).AllocationState);
+        }
+
+        [UnityTest]
+        public IEnumerator PauseMenuShowsWhyLevelRefusesSaving()
+        {
+            SetupScene();
+            GameController.LevelController.LoadLevelFromFile("level1");
+            var pause = GameController.InputController.PauseController;
+            pause.TogglePauseMenu();
+            var info = pause.SaveInfo.text;
+            Click("Canvas/Pause Controller/Pause Menu/Save");
+            Assert.AreEqual("Saving is not supported for this level\n" + info, pause.SaveInfo.text);
+            yield return null;
         }
 
         [UnityTest]
@@ -256,6 +311,21 @@ namespace IntegrationTests
         private static Node NodeNamed(string name)
         {
             return Game.GameController.NodeRepository.GetNodeByName(name);
+        }
+
+        private static string[] NodeStates()
+        {
+            return Game.GameController.NodeRepository.GetNodes()
+                .Select(node => node.Name + node.AllocationState + (node as Semaphore)?.IsActing).ToArray();
+        }
+
+        private static void Pass(params string[] names)
+        {
+            foreach (var node in names.Select(NodeNamed))
+            {
+                node.AllocationState = Node.State.Occupied;
+                node.AllocationState = Node.State.Free;
+            }
         }
 
         private static BoardTrack BoardTrackNamed(string name)

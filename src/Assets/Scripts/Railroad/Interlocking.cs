@@ -46,7 +46,6 @@ namespace Game.Railroad
             if (pathTemplate == null) return null;
             var path = new Path(origin, destination, pathTemplate.Route, pathTemplate.NextSemaphore);
             AllocatePath(path);
-            createdPaths.Add(path);
             
             if (shunting)
             {
@@ -60,7 +59,7 @@ namespace Game.Railroad
 
         public void DeallocateNode(Node node)
         {
-            var path = createdPaths.FirstOrDefault(p => p.Route.Contains(node));
+            var path = createdPaths.FirstOrDefault(p => p.Route.Contains(node) && !p.Deallocated.Contains(node));
             if (path == null) return;
             path.DeallocateNode(node);
             if (path.Deallocated.Count == path.Route.Count)
@@ -69,7 +68,7 @@ namespace Game.Railroad
             }
         }
 
-        private static void AllocatePath(Path path)
+        private void AllocatePath(Path path)
         {
             for (var i = 0; i < path.Route.Count; ++i)
             {
@@ -93,6 +92,7 @@ namespace Game.Railroad
                 }
             }
 
+            createdPaths.Add(path);
             var deallocated = new List<Node>(path.Deallocated);
             path.Deallocated = new List<Node>();
             
@@ -136,15 +136,24 @@ namespace Game.Railroad
         public class SavedInterlocking
         {
             private readonly List<SavedPath> createdPaths;
+            private readonly List<SavedNodeReference> shuntingTracks;
             public SavedInterlocking(Interlocking interlocking)
             {
                 createdPaths = interlocking.createdPaths.Select(path => new SavedPath(path)).ToList();
+                shuntingTracks = GameController.NodeRepository.GetNodes().OfType<Track>()
+                    .Where(track => track.AllocationState == Node.State.Shunting)
+                    .Select(track => new SavedNodeReference(track)).ToList();
             }
 
             public void Load(Interlocking interlocking)
             {
-                interlocking.createdPaths = createdPaths.Select(path => path.Load()).ToList();
-                interlocking.createdPaths.ForEach(AllocatePath);
+                interlocking.createdPaths = new List<Path>();
+                createdPaths.ForEach(path => interlocking.AllocatePath(path.Load()));
+                shuntingTracks.Select(track => (Track) track.GetNode()).ForEach(track =>
+                {
+                    track.AllocationState = Node.State.Shunting;
+                    track.UpdateShunting();
+                });
             }
         }
     }

@@ -20,6 +20,8 @@ namespace Game.Time
 
         public TimeSpan CurrentTime { get; private set; } = DayStart;
 
+        public bool Paused => paused;
+
         /// <summary> Game seconds that pass in this frame. </summary>
         public float TimeDelta => paused ? 0 : UnityEngine.Time.deltaTime * speed;
 

@@ -1,3 +1,4 @@
+using System;
 using Game.Time;
 using JetBrains.Annotations;
 using TMPro;
@@ -17,6 +18,8 @@ namespace Game.Hud.Menu
         public Button LoadButton;
         public TextMeshProUGUI SaveInfo;
 
+        private bool timeWasPaused;
+
         public void TogglePauseMenu()
         {
             if (PauseMenu.activeSelf)
@@ -25,6 +28,7 @@ namespace Game.Hud.Menu
             }
             else
             {
+                timeWasPaused = TimeController.Paused;
                 TimeController.PauseTime();
                 UpdateSaveInfo();
                 PauseMenu.SetActive(true);
@@ -40,8 +44,16 @@ namespace Game.Hud.Menu
         [UsedImplicitly]
         public void SaveClicked()
         {
-            GameController.Save(SaveName);
-            UpdateSaveInfo();
+            try
+            {
+                GameController.Save(SaveName);
+                UpdateSaveInfo();
+            }
+            catch (NotSupportedException e)
+            {
+                UpdateSaveInfo();
+                SaveInfo.text = e.Message + "\n" + SaveInfo.text;
+            }
         }
 
         [UsedImplicitly]
@@ -54,7 +66,10 @@ namespace Game.Hud.Menu
         private void ClosePauseMenu()
         {
             PauseMenu.SetActive(false);
-            TimeController.ResumeTime();
+            if (!timeWasPaused)
+            {
+                TimeController.ResumeTime();
+            }
         }
 
         private void UpdateSaveInfo()
