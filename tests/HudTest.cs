@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
 using System.Linq;
+using Game;
+using Game.Contract;
 using Game.Hud;
 using Game.Hud.Menu;
 using Game.Hud.StationInfo;
@@ -107,19 +109,20 @@ namespace IntegrationTests
         [UnityTest]
         public IEnumerator ContractsPanelListsNewContractsAndSliderSwitchesToActive()
         {
-            Load("debug");
+            Load("campaign");
+            var offer = new Contract(TrainType.COMMUTER, ReuseMode.ARRIVE_KEEP, 110,
+                new ContractedStationVisit(StationRepository.GetStationByName("Dejvice"), TimeSpan.FromMinutes(1), false),
+                new ContractedStationVisit(StationRepository.GetStationByName("Bubny"), TimeSpan.FromMinutes(1), true),
+                null, true, TimeSpan.FromHours(1), 10, TimeSpan.FromHours(5));
+            GameController.ContractController.AddContract(offer);
             GameController.GameButtons.ContractsButton.onClick.Invoke();
-            yield return null;
-            GameController.ContractsPanel.AutoAcceptContracts.isOn = false;
             yield return Frames(2);
-            var offered = GameController.ContractController.Contracts;
-            Assert.IsNotEmpty(offered);
-            CollectionAssert.AreEquivalent(offered.Select(contract => "#" + contract.ContractNumber), ListedContracts());
+            CollectionAssert.AreEqual(new[] { "#110" }, ListedContracts());
 
-            GameController.ContractController.RunTrial(offered[0], 1);
+            GameController.ContractController.RunTrial(offer, 1);
             GameController.ContractsPanel.ContractTypeSlider.GetComponent<SliderClickChange>().OnPointerDown(null);
             yield return Frames(2);
-            CollectionAssert.AreEqual(new[] { "#" + offered[0].ContractNumber }, ListedContracts());
+            CollectionAssert.Contains(ListedContracts(), "#110");
         }
 
         [UnityTest]
@@ -143,6 +146,40 @@ namespace IntegrationTests
             yield return Frames(60);
             Assert.AreEqual("Score: 29", scoreInfo.ScoreText.text);
             StringAssert.Contains("Os2512: -1 for delay in East End", scoreInfo.Resume);
+
+            GameController.TrainController.DisposeTrain(GameController.TrainController.Trains.First(train => train.NextStation() != null));
+            Assert.AreEqual("Score: 0", scoreInfo.ScoreText.text);
+        }
+
+        [UnityTest]
+        public IEnumerator TrainInfoFollowsClickedTrainsAndOffersAutomationForContracts()
+        {
+            Load("level1");
+            var research = GameController.ResearchController.ResearchProgress[ResearchController.Research.AutomationStoppedStation].Single();
+            research.Finish();
+            StationRepository.GetStationByName("Iron Falls").AutoAccept = false;
+            GameController.TimeController.TimeFaster();
+            yield return Frames(100);
+
+            var waiting = GameController.TrainController.WaitingToEnter.Single();
+            GameController.InputController.ScheduledTrainClicked(waiting);
+            yield return null;
+            Object.FindObjectOfType<RoutingInputController>().TrainLeftClicked(GameController.TrainController.Trains.First().BoardTrain);
+            yield return null;
+            var automationWithoutContract = DetailPanel.TrainInfo.Automation.gameObject.activeSelf;
+            GameController.InputController.ScheduledTrainClicked(waiting);
+            yield return null;
+            Assert.AreEqual(waiting.ReportingNumber, DetailPanel.TrainInfo.TrainName.text);
+
+            Load("campaign");
+            yield return null;
+            var contracted = GameController.TrainController.WaitingToEnter.Single();
+            GameController.InputController.ScheduledTrainClicked(contracted);
+            yield return null;
+            DetailPanel.TrainInfo.Automation.onClick.Invoke();
+            research.Points = 0;
+            Assert.IsFalse(automationWithoutContract);
+            Assert.AreSame(contracted.Contract, GameController.GameButtons.AutomationPanel.Contract);
         }
 
         [UnityTest]

@@ -367,8 +367,6 @@ namespace UnityEngine
     [Serializable]
     public struct LayerMask
     {
-        private int m_Mask;
-
         private static readonly string[] layerNames = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "ActiveBoardElement", "BuildGrid" };
 
         public static int GetMask(params string[] layerNames)
@@ -387,8 +385,7 @@ namespace UnityEngine
 
         public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(layerNames, layerName);
 
-        public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
+        public static implicit operator LayerMask(int intVal) => new LayerMask();
     }
 
     public static class Mathf

@@ -111,8 +111,7 @@ namespace UnityEngine
 
         public enum Axis
         {
-            Horizontal,
-            Vertical
+            Horizontal
         }
 
         public Vector2 anchoredPosition
@@ -131,14 +130,7 @@ namespace UnityEngine
 
         public void SetSizeWithCurrentAnchors(Axis axis, float size)
         {
-            if (axis == Axis.Horizontal)
-            {
-                sizeDeltaValue.x = size;
-            }
-            else
-            {
-                sizeDeltaValue.y = size;
-            }
+            sizeDeltaValue.x = size;
         }
 
         internal override void CopyFrom(Transform original)

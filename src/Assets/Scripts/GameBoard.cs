@@ -369,7 +369,7 @@ namespace Game.Board
         {
             node.Active = true;
             node.GetBoardNode()?.Deselect();
-            if (node is Track track && track.Station != null && track.Station.StationSign != null)
+            if (node is Track track && track.Station != null)
             {
                 track.Station.StationSign.SignEnabled = true;
             }

@@ -7,15 +7,11 @@ namespace Game.Board
     /// </summary>
     public interface Highlightable
     {
-        void Hide();
         void PossibleToBuy();
         void PossibleToRoute();
         void HighlightForRoute();
-        void HighlightForBuild();
         void Deselect();
-        void Select();
         void Refresh();
-        bool IsHighlighted();
         Vector3 GetPosition();
         void Clear();
         void SetName(string nodeName);

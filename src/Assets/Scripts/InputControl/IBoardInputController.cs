@@ -21,9 +21,6 @@ namespace InputControl
         void SemaphoreMiddleClicked(BoardSemaphore boardSemaphore);
         void AutoBlockLeftClicked(BoardAutoBlock boardAutoBlock, RaycastHit hit);
         void AutoBlockMiddleClicked(BoardAutoBlock boardAutoBlock);
-        void TrackOver(BoardTrack boardTrack);
-        void SemaphoreOver(BoardSemaphore boardSemaphore);
-        void AutoBlockOver(BoardAutoBlock boardAutoBlock);
         void SwitchLeftClicked(BoardSwitch boardSwitch);
         void SwitchRightClicked(BoardSwitch boardSwitch);
         void NothingLeftClicked();

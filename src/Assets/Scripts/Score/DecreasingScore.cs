@@ -68,6 +68,7 @@ namespace Game.Score
                 var score = SecondsForPoint;
                 NewMessage(train, $"{train.Schedule.ReportingNumber}: -{score} for missing {train.NextStation().Station.Name}");
                 Minus(score);
+                UpdateText();
             }
         }
 

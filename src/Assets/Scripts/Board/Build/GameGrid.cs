@@ -23,12 +23,9 @@ namespace Game.Board.Build
 
 		public void LoadLevel(LevelData levelData)
 		{
-			if (voidCell == null)
-			{
-				voidCell = Instantiate(GridCellPrefab, transform);
-				voidCell.InitCell(0, 0, this);
-				voidCell.gameObject.SetActive(false);
-			}
+			voidCell = Instantiate(GridCellPrefab, transform);
+			voidCell.InitCell(0, 0, this);
+			voidCell.gameObject.SetActive(false);
 
 			HashSet<GridCell> semaphoreCells = new HashSet<GridCell>();
 			cells = new GridCell[levelData.LevelRows][];

@@ -29,7 +29,6 @@ namespace Game.Hud
             ShowModalDialog(title, text, "OK", onClose, null, null, false);
         }
 
-        // The meaning of the last flag is not known: true for the welcome and the reject penalty dialogs
         public void ShowModalDialog(string title, string text, string button1Text, Action button1Action,
             string button2Text, Action button2Action, bool flag)
         {

@@ -87,7 +87,7 @@ namespace Game.Hud
             Detach.gameObject.SetActive(false);
             Shunting.gameObject.SetActive(false);
             ShowContract.gameObject.SetActive(GameController.GameButtons.ContractsButton.interactable);
-            Automation.gameObject.SetActive(ResearchController.HasResearched(ResearchController.Research.AutomationStoppedStation));
+            Automation.gameObject.SetActive(ResearchController.HasResearched(ResearchController.Research.AutomationStoppedStation) && ScheduledTrain.Contract != null);
 
             if (lastTrain != null)
             {
@@ -183,7 +183,7 @@ namespace Game.Hud
             Detach.gameObject.SetActive(ResearchController.HasResearched(ResearchController.Research.Shunting));
             Detach.interactable = Train.CanDetachLocomotive();
 
-            Automation.gameObject.SetActive(ResearchController.HasResearched(ResearchController.Research.AutomationStoppedStation));
+            Automation.gameObject.SetActive(ResearchController.HasResearched(ResearchController.Research.AutomationStoppedStation) && Train.Schedule.Contract != null);
 
             ChangeDirection.gameObject.SetActive(true);
             ChangeDirection.interactable = Train.CanChangeDirection();
@@ -238,6 +238,7 @@ namespace Game.Hud
             {
                 ClearTrainHighlight();
                 lastTrain = Train;
+                lastScheduledTrain = null;
                 ShowContract.interactable = Train.Schedule?.Contract != null;
                 RecreateDestinations(Train.Schedule);
             }
