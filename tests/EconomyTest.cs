@@ -207,6 +207,25 @@ namespace IntegrationTests
         }
 
         [UnityTest]
+        public IEnumerator TrainWithoutContractLeavesForFree()
+        {
+            SetupScene();
+            wallet.InitWallet(10000);
+            var track = (Track) GameController.NodeRepository.GetNodeByName("Node:Track:2:22,2-31,2");
+            RoutingInput.TrackMiddleClicked(track.BoardTrack);
+            var train = GameController.TrainController.Trains.Single(t => t.Schedule.ReportingNumber == "xxxx");
+            // the track runs into the east sink, which disposes the train before its stop
+            GameController.TimeController.TimeFaster();
+            var frames = 0;
+            while (GameController.TrainController.Trains.Contains(train) && frames++ < 2000)
+            {
+                yield return null;
+            }
+            Assert.IsTrue(train.InSink);
+            Assert.AreEqual(10000, wallet.MoneyAmount);
+        }
+
+        [UnityTest]
         public IEnumerator UnansweredOfferExpires()
         {
             SetupScene();

@@ -201,7 +201,7 @@ namespace Game.Score
                 return;
             }
 
-            if (train.Schedule == null || train.Schedule.IsPrototype)
+            if (train.Schedule == null || train.Schedule.IsPrototype || train.Schedule.Contract == null)
             {
                 return;
             }
