@@ -76,6 +76,10 @@ namespace IntegrationTests
             label.onClick.Invoke();
             Assert.AreEqual(70, track.MaxSpeedKmph);
             Assert.AreEqual(0, wallet.MoneyAmount);
+
+            // the campaign's own purchase buys the platform whichever tool is chosen
+            wallet.InitWallet(10000);
+            Assert.IsTrue(GameController.BuyController.BuyStationTrack("Holesovice", 1).Active);
             yield return null;
         }
 
@@ -83,9 +87,7 @@ namespace IntegrationTests
         public IEnumerator ResearchProgressesAndUnlocksAutoSemaphore()
         {
             SetupScene();
-            // research progress lives in static items shared by all scenes: start this one afresh
             var item = ResearchController.ResearchIndex["ar"];
-            item.Points = 0;
             var autoSemaphore = buttons.BuildButtons.BuildAutoSemaphoreButton;
             buttons.BuildButton.onClick.Invoke();
             Assert.IsFalse(autoSemaphore.interactable);
@@ -106,6 +108,13 @@ namespace IntegrationTests
             GameController.ResearchController.Advance();
             Assert.IsTrue(autoSemaphore.interactable);
             Assert.IsNull(GameController.ResearchController.CurrentResearch);
+
+            // a new game starts its research afresh
+            Setup();
+            yield return null;
+            SetupScene();
+            buttons.BuildButton.onClick.Invoke();
+            Assert.IsFalse(buttons.BuildButtons.BuildAutoSemaphoreButton.interactable);
         }
 
         [UnityTest]
@@ -115,7 +124,14 @@ namespace IntegrationTests
             GameController.LevelController.LoadLevelFromFile("debug");
             SaveLoad();
             Assert.IsTrue(StationRepository.GetStationByName("Central").Active);
+
+            // a load reads the save it names, not the one made last
+            GameController.Save("named");
+            var saved = GameController.TimeController.CurrentTime;
             yield return null;
+            GameController.Save("other");
+            GameController.Load("named");
+            Assert.AreEqual(saved, GameController.TimeController.CurrentTime);
         }
 
         [UnityTest]

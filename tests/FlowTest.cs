@@ -300,6 +300,24 @@ namespace IntegrationTests
             yield return null;
         }
 
+        [UnityTest]
+        public IEnumerator LibraryTrainsSetOffTowardsTheirDestination()
+        {
+            SetupScene();
+            var trains = GameController.TrainController;
+            var now = GameController.TimeController.CurrentTime;
+            // the docks lie east of Dejvice, East End east of Central
+            var toDejvice = Game.Level.TrainLibray.PortToDejvice("Fr1", now);
+            trains.SpawnManuallyAcceptedTrain(toDejvice, 1);
+            Assert.AreEqual(RailroadDirection.West, trains.Trains.Single(t => t.Schedule == toDejvice).Direction);
+
+            GameController.LevelController.LoadLevelFromFile("level1");
+            var toEast = Game.Level.TrainLibray.CentralToEast("Os1", now);
+            trains.SpawnManuallyAcceptedTrain(toEast, 3);
+            Assert.AreEqual(RailroadDirection.East, trains.Trains.Single(t => t.Schedule == toEast).Direction);
+            yield return null;
+        }
+
         private RoutingInputController Routing =>
             GameController.InputController.GetComponentInChildren<RoutingInputController>();
 

@@ -134,6 +134,7 @@ namespace Game {
         public ResearchItem CurrentResearch { get; private set; }
 
         private void Awake() {
+            ResearchDefinitions.ForEach(item => item.Points = 0);
             ResearchProgress = ResearchCatalog;
             buttonBlinker = ButtonImage.gameObject.AddComponent<Blinker>();
             buttonBlinker.Colorable = new ColorableImage(ButtonImage, Colors);

@@ -99,7 +99,7 @@ namespace Game
         /// </summary>
         public Track BuyStationTrack(string stationName, int trackNr) {
             Track track = GameController.StationRepository.GetStationByName(stationName).Tracks[trackNr];
-            BuyNode(track, false);
+            buying.BuyNode(track, false);
             return track;
         }
 

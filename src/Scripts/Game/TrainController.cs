@@ -663,6 +663,7 @@ namespace Game
                   if (train == null)
                   {
                     Debug.LogWarning("Loaded train without schedule omitted: " + savedTrain.ReportingNumber);
+                    Destroy(boardTrain.gameObject);
                     return null;
                   }
 

@@ -232,7 +232,7 @@ namespace Game.Level
 
         public static ScheduledTrain CentralToEast(string reportingNumber, System.TimeSpan beginTime)
         {
-            return new ScheduledTrainBuilder(reportingNumber, beginTime, RailroadDirection.West)
+            return new ScheduledTrainBuilder(reportingNumber, beginTime, RailroadDirection.East)
                 .WithStop(central, 3)
                 .WithTransit(central2EastDuration)
                 .WithStop(eastEnd, 2)
@@ -415,7 +415,7 @@ namespace Game.Level
 
         public static ScheduledTrain PortToDejvice(string reportingNumber, System.TimeSpan beginTime)
         {
-            return new ScheduledTrainBuilder(reportingNumber, beginTime, RailroadDirection.East)
+            return new ScheduledTrainBuilder(reportingNumber, beginTime, RailroadDirection.West)
                 .WithPass(port, 1)
                 .WithTransit(dejvice2BubnyDuration)
                 .WithTransit(System.TimeSpan.FromMinutes(2))

@@ -55,14 +55,14 @@ namespace Game.Schedule
 
         public void SetConversion(ScheduledTrain convertsTo)
         {
-            ConvertsTo = convertsTo;
-            convertsTo.ConvertsFrom = this;
-            KeepAtTerminus = false;
-            
             if (!convertsTo.Visits.First().Station.Equals(Visits.Last().Station))
             {
                 throw new Exception("Bad station for conversion train.");
             }
+            
+            ConvertsTo = convertsTo;
+            convertsTo.ConvertsFrom = this;
+            KeepAtTerminus = false;
             
             convertsTo.Visits.First().From = Visits.Last().To;
             convertsTo.Visits.First().Track = Visits.Last().Track;

@@ -284,8 +284,8 @@ namespace Game.Score
         {
             if (train.LastMessageTime + 1.5f > UnityEngine.Time.fixedUnscaledTime)
             {
-                train.LastMessageTime = UnityEngine.Time.fixedUnscaledTime + 1.5f;
-                yield return new WaitForSeconds(1.5f);
+                train.LastMessageTime += 1.5f;
+                yield return new WaitForSeconds(train.LastMessageTime - UnityEngine.Time.fixedUnscaledTime);
             }
             else
             {

@@ -635,6 +635,7 @@ namespace Game.Train
                     {
                         Stops.Remove(Stops.Last());
                         OperationMode = OperationMode.Shunting;
+                        BoardTrain.ForceColorChange();
                     }, "Cancel", () =>
                     {
 

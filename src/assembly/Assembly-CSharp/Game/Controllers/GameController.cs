@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using Game.Automation;
 using Game.Board;
@@ -55,7 +57,6 @@ namespace Game
 
         private BoardDialog boardDialog;
         private Action modalAction;
-        private SavedGame lastSave;
 
         public enum GameMode
         {
@@ -271,8 +272,6 @@ namespace Game
 
             bf.Serialize(file, data);
             file.Close();
-
-            lastSave = data;
         }
 
         public void Load(string saveName = "savedGame")
@@ -280,12 +279,44 @@ namespace Game
             ClearBoard();
             CreateRepositories();
 
-            BinaryFormatter bf = new BinaryFormatter();
-            FileStream file = File.OpenRead(GetSaveName(saveName));
+            BinaryFormatter bf = new BinaryFormatter { Binder = new SavedGameBinder() };
+            using (FileStream file = File.OpenRead(GetSaveName(saveName)))
+            {
+                var data = (SavedGame) bf.Deserialize(file);
+                data.Load(this);
+            }
+        }
 
-            var data = lastSave ?? (SavedGame) bf.Deserialize(file);
-            data.Load(this);
-            file.Close();
+        /// <summary> Lets a save file hold only the game's own types and the framework's collections of them. </summary>
+        private class SavedGameBinder : SerializationBinder
+        {
+            private static readonly Type[] Collections =
+            {
+                typeof(List<>), typeof(HashSet<>), typeof(Dictionary<,>), typeof(KeyValuePair<,>),
+                EqualityComparer<GridCell.ConnectionType>.Default.GetType().GetGenericTypeDefinition(),
+                EqualityComparer<object>.Default.GetType().GetGenericTypeDefinition()
+            };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var type = Type.GetType(typeName + ", " + assemblyName, true);
+                if (!IsSaveType(type))
+                {
+                    throw new SerializationException("Unexpected type in the saved game: " + typeName);
+                }
+
+                return type;
+            }
+
+            private static bool IsSaveType(Type type)
+            {
+                if (type.IsGenericType)
+                {
+                    return Collections.Contains(type.GetGenericTypeDefinition()) && type.GetGenericArguments().All(IsSaveType);
+                }
+
+                return type.Assembly == typeof(SavedGame).Assembly || type.IsPrimitive || type == typeof(string);
+            }
         }
 
         public static bool SaveGameExist(string saveName)

@@ -100,11 +100,17 @@ namespace Game.Contract {
 
             var originStation = RandomStation(routing == TrainRouting.BORDER2BORDER ||
                                               routing == TrainRouting.BORDER2STATION, TrainType.FREIGHT);
+            if (originStation == null) {
+                return null;
+            }
             var originSpawns = routing == TrainRouting.STATION2BORDER || routing == TrainRouting.STATION2STATION;
             var origin = new ContractedStationVisit(originStation, !originSpawns);
 
             var destinationStation = RandomStation(routing == TrainRouting.BORDER2BORDER ||
                                                    routing == TrainRouting.STATION2BORDER, TrainType.FREIGHT);
+            if (destinationStation == null) {
+                return null;
+            }
             var destinationSpawns = routing == TrainRouting.BORDER2STATION || routing == TrainRouting.STATION2STATION;
             var destination = new ContractedStationVisit(destinationStation, !destinationSpawns, destinationSpawns);
 
@@ -112,7 +118,7 @@ namespace Game.Contract {
             if (random.NextDouble() < 0.5 || originStation == destinationStation) {
                 mandatoryStation = GenerateWithRetries(() => {
                     var station = RandomStation(false, TrainType.FREIGHT);
-                    if (station == originStation || station == destinationStation) {
+                    if (station == null || station == originStation || station == destinationStation) {
                         return null;
                     }
 
@@ -155,11 +161,17 @@ namespace Game.Contract {
 
             var originStation = RandomStation(routing == TrainRouting.BORDER2BORDER ||
                                               routing == TrainRouting.BORDER2STATION, TrainType.IC);
+            if (originStation == null) {
+                return null;
+            }
             var originSpawns = routing == TrainRouting.STATION2BORDER;
             var origin = new ContractedStationVisit(originStation, !originSpawns);
 
             var destinationStation = RandomStation(routing == TrainRouting.BORDER2BORDER ||
                                                    routing == TrainRouting.STATION2BORDER, TrainType.IC);
+            if (destinationStation == null) {
+                return null;
+            }
             var destinationSpawns = routing == TrainRouting.BORDER2STATION || routing == TrainRouting.STATION2STATION;
             var destination = new ContractedStationVisit(destinationStation, !destinationSpawns, false);
 
