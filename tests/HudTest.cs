@@ -118,6 +118,9 @@ namespace IntegrationTests
             GameController.GameButtons.ContractsButton.onClick.Invoke();
             yield return Frames(2);
             CollectionAssert.AreEqual(new[] { "#110" }, ListedContracts());
+            // the listed item is a copy of the panel's prefab: its button works too
+            GameController.ContractsPanel.Content.transform.GetComponentInChildren<ContractsPanelItem>().GetComponent<Button>().onClick.Invoke();
+            Assert.AreSame(offer, DetailPanel.ContractDetails.Contract);
 
             GameController.ContractController.RunTrial(offer, 1);
             GameController.ContractsPanel.ContractTypeSlider.GetComponent<SliderClickChange>().OnPointerDown(null);
@@ -213,6 +216,35 @@ namespace IntegrationTests
             yield return null;
             Assert.AreSame(GameController.TrainController.GetTrainBySchedule(waiting), DetailPanel.TrainInfo.Train);
             StringAssert.Contains("kmph", DetailPanel.TrainInfo.State.text);
+        }
+
+        [UnityTest]
+        public IEnumerator TrialTrainShowsItsOriginWhileWaitingAndOnceItsStopsChange()
+        {
+            Load("level1");
+            var falls = StationRepository.GetStationByName("Iron Falls");
+            falls.AutoAccept = false;
+            var contract = new Contract(TrainType.COMMUTER, ReuseMode.ARRIVE_KEEP, 110,
+                new ContractedStationVisit(falls, TimeSpan.FromMinutes(1), false),
+                new ContractedStationVisit(StationRepository.GetStationByName("Central"), TimeSpan.FromMinutes(1), true),
+                null, true, TimeSpan.FromHours(1), 10, TimeSpan.FromHours(5));
+            var trial = new ScheduledTrainBuilder("Os1100", new TimeSpan(8, 0, 0), RailroadDirection.West).Origin("Prague")
+                .WithTerminus(falls, 1, TimeSpan.FromMinutes(1)).PrototypeForContract(contract).HavingLocomotive().Build();
+            GameController.Timetable.AddTrain(trial);
+            yield return null;
+
+            GameController.InputController.ScheduledTrainClicked(trial);
+            yield return null;
+            Assert.AreEqual("<i>from</i> Prague", FirstDestination());
+
+            // let in, it runs until its stops change
+            DetailPanel.TrainInfo.TrackButtons[0].onClick.Invoke();
+            GameController.TimeController.TimeFaster();
+            yield return Frames(40);
+            Assert.AreSame(GameController.TrainController.GetTrainBySchedule(trial), DetailPanel.TrainInfo.Train);
+            Assert.AreEqual("<i>from</i> Prague", FirstDestination());
+
+            string FirstDestination() => DetailPanel.TrainInfo.Destinations.transform.GetComponentInChildren<Destination>().Dest.text;
         }
 
         // as in tutorial2: the shown train finishes and the next level loads

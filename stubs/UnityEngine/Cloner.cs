@@ -140,10 +140,9 @@ namespace UnityEngine
                     return map.TryGetValue(obj, out var clone) ? clone : obj;
                 case string _:
                     return value;
-                case Events.UnityEventBase unityEvent:
-                    var eventCopy = (Events.UnityEventBase)Activator.CreateInstance(value.GetType(), true);
-                    eventCopy.CopyListeners(unityEvent, target => target is Object o && map.TryGetValue(o, out var c) ? c : target);
-                    return eventCopy;
+                case Events.UnityEventBase _:
+                    // listeners added in code (AddListener) are not serialized: the copy has none
+                    return Activator.CreateInstance(value.GetType(), true);
                 case Array array:
                     var arrayCopy = Array.CreateInstance(array.GetType().GetElementType(), array.Length);
                     for (var i = 0; i < array.Length; i++)

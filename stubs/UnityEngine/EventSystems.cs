@@ -22,6 +22,11 @@ namespace UnityEngine.EventSystems
         }
     }
 
+    // passes the pointer's input to the event system
+    public class StandaloneInputModule : UIBehaviour
+    {
+    }
+
     public abstract class BaseEventData
     {
         protected BaseEventData(EventSystem eventSystem)

@@ -18,18 +18,6 @@ namespace UnityEngine.Events
         internal void Remove(Delegate listener) => listeners.Remove(listener);
 
         internal Delegate[] Listeners => listeners.ToArray();
-
-        // Instantiate: the listeners wired on a prefab call the matching objects of the clone
-        internal void CopyListeners(UnityEventBase source, Func<object, object> map)
-        {
-            foreach (var listener in source.listeners)
-            {
-                var target = map(listener.Target);
-                listeners.Add(ReferenceEquals(target, listener.Target)
-                    ? listener
-                    : Delegate.CreateDelegate(listener.GetType(), target, listener.Method));
-            }
-        }
     }
 
     [Serializable]

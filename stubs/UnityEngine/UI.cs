@@ -89,6 +89,11 @@ namespace UnityEngine.UI
         }
     }
 
+    // finds a canvas's graphics under the pointer for the event system (which here never sees the pointer)
+    public class GraphicRaycaster : UIBehaviour
+    {
+    }
+
     [RequireComponent(typeof(RectTransform))]
     public class LayoutElement : UIBehaviour
     {

@@ -105,7 +105,7 @@ namespace Game
             track.PlatformText = New<TextMeshPro>(track.transform, "PlatformText");
             track.Price = NewPanel<TitlePanel>(track.transform, "Price");
             track.Price.Text = NewText(track.Price.transform, "Text");
-            AddButton(track.Price.gameObject, track.TrackLabelClicked);
+            AddPrefabButton(track.Price.gameObject, track.TrackLabelClicked);
             gameController.GameBoard.TrackPrefab = track;
             gameController.GameGrid.BoardTrackPrefab = track;
 
@@ -120,7 +120,7 @@ namespace Game
             autoBlock.AutoBlockMesh.gameObject.layer = boardLayer;
             autoBlock.DirectionArrow1 = New<SpriteRenderer>(autoBlock.transform, "DirectionArrow1");
             autoBlock.DirectionArrow2 = New<SpriteRenderer>(autoBlock.transform, "DirectionArrow2");
-            autoBlock.InfoPanel = NewButton(autoBlock.transform, "InfoPanel", autoBlock.LabelClicked).gameObject;
+            autoBlock.InfoPanel = AddPrefabButton(NewObject(autoBlock.transform, "InfoPanel"), autoBlock.LabelClicked).gameObject;
             autoBlock.InfoPanelText = NewText(autoBlock.InfoPanel.transform, "Text");
             gameController.GameBoard.AutoBlockPrefab = autoBlock;
 
@@ -133,7 +133,7 @@ namespace Game
             gameController.GameBoard.SwitchPrefab = boardSwitch;
 
             var stationSign = NewPanel<StationSign>(prefabs, "StationSign");
-            AddButton(stationSign.gameObject, stationSign.StationSignClicked);
+            AddPrefabButton(stationSign.gameObject, stationSign.StationSignClicked);
             NewText(stationSign.transform, "Text");
             gameController.GameBoard.StationSignPrefab = stationSign;
 
@@ -160,6 +160,9 @@ namespace Game
         private static void Hud(GameController gameController, Transform prefabs)
         {
             var canvas = New<Canvas>(null, "Canvas").transform;
+            // the canvas's raycaster finds its buttons, toggles and sliders under the pointer for the event system
+            canvas.gameObject.AddComponent<GraphicRaycaster>();
+            New<EventSystem>(null, "EventSystem").gameObject.AddComponent<StandaloneInputModule>();
             var destination = DestinationPrefab(prefabs);
 
             gameController.DetailPanel = NewPanel<DetailPanel>(canvas, "Detail Panel");
@@ -371,7 +374,7 @@ namespace Game
             panel.TransitionArrow = New<Image>(prefabs, "TransitionArrow").gameObject;
 
             var item = NewPanel<ResearchPanelItem>(prefabs, "ResearchPanelItem");
-            item.Background = AddButton(item.gameObject, item.ResearchButtonClicked).image;
+            item.Background = AddPrefabButton(item.gameObject, item.ResearchButtonClicked).image;
             item.Title = NewText(item.transform, "Title");
             item.Description = NewText(item.transform, "Description");
             item.ProgressText = NewText(item.transform, "Progress");
@@ -395,12 +398,12 @@ namespace Game
             panel.ContractTypeSlider.gameObject.AddComponent<SliderClickChange>().Slider = panel.ContractTypeSlider;
 
             var item = NewPanel<ContractsPanelItem>(prefabs, "ContractsPanelItem");
-            AddButton(item.gameObject, item.ShowDetail);
+            AddPrefabButton(item.gameObject, item.ShowDetail);
             item.Title = NewText(item.transform, "Title");
             item.Price = NewText(item.transform, "Price");
             item.Type = NewText(item.transform, "Type");
             item.Destinations = NewUi(item.transform, "Destinations").gameObject;
-            item.RejectButton = NewButton(item.transform, "Reject", item.Reject);
+            item.RejectButton = AddPrefabButton(NewObject(item.transform, "Reject"), item.Reject);
             panel.ContractsPanelItem = item;
             return panel;
         }
@@ -414,7 +417,7 @@ namespace Game
             panel.DetailPanel = gameController.DetailPanel;
 
             var item = NewPanel<TrainsPanelItem>(prefabs, "TrainsPanelItem");
-            AddButton(item.gameObject, item.OnClick);
+            AddPrefabButton(item.gameObject, item.OnClick);
             item.ReportingNumber = NewText(item.transform, "Reporting Number");
             item.Destination = NewText(item.transform, "Destination");
             item.Speed = NewText(item.transform, "Speed");
@@ -446,7 +449,7 @@ namespace Game
             var nodeItem = NewPanel<AutomationNodeItem>(prefabs, "AutomationNodeItem");
             nodeItem.NodeName = NewText(nodeItem.transform, "Node Name");
             nodeItem.NodeState = NewText(nodeItem.transform, "Node State");
-            NewButton(nodeItem.transform, "Remove", nodeItem.Remove);
+            AddPrefabButton(NewObject(nodeItem.transform, "Remove"), nodeItem.Remove);
 
             var item = NewPanel<AutomationPanelItem>(prefabs, "AutomationPanelItem");
             item.Background = item.gameObject.AddComponent<Image>();
@@ -455,23 +458,16 @@ namespace Game
             item.SelectStation = NewSelectObject(item.transform, "Select Station", item.SelectStationClicked);
             item.SelectTrain = NewSelectObject(item.transform, "Select Train", item.SelectTrainClicked);
             item.TypeDropdown = New<TMP_Dropdown>(item.transform, "Type");
-            item.TypeDropdown.onValueChanged.AddListener(item.TypeChanged);
-            NewButton(item.transform, "Remove", item.Remove);
+            AddPrefabCall(item.TypeDropdown, item, nameof(item.AutomationTypeChanged));
+            AddPrefabButton(NewObject(item.transform, "Remove"), item.Remove);
             panel.AutomationPanelItem = item;
             return panel;
-        }
-
-        // The dropdown passes itself to AutomationTypeChanged, as the scene's persistent call does. A listener of the
-        // prefab that targets the prefab's own component is pointed at the copy by Instantiate, hence this form.
-        private static void TypeChanged(this AutomationPanelItem item, int value)
-        {
-            item.AutomationTypeChanged(item.TypeDropdown);
         }
 
         private static SelectObject NewSelectObject(Transform parent, string name, UnityAction onClick)
         {
             var select = NewPanel<SelectObject>(parent, name);
-            select.Button = AddButton(select.gameObject, onClick);
+            select.Button = AddPrefabButton(select.gameObject, onClick);
             select.Blinker = select.gameObject.AddComponent<Blinker>();
             select.Name = NewText(select.transform, "Name");
             return select;
@@ -494,7 +490,7 @@ namespace Game
         private static Destination DestinationPrefab(Transform prefabs)
         {
             var destination = NewPanel<Destination>(prefabs, "Destination");
-            destination.ClickButton = AddButton(destination.gameObject, destination.DestinationClicked);
+            destination.ClickButton = AddPrefabButton(destination.gameObject, destination.DestinationClicked);
             destination.Dest = NewText(destination.transform, "Dest");
             destination.Time = NewText(destination.transform, "Time");
             destination.Separator = New<Image>(destination.transform, "Separator").transform;
@@ -621,11 +617,52 @@ namespace Game
             return AddButton(NewObject(parent, name), onClick);
         }
 
+        // a button of a prefab: Instantiate copies no listener added in code, so each copy adds its own (PrefabCall)
+        private static Button AddPrefabButton(GameObject gameObject, UnityAction onClick)
+        {
+            var button = AddButton(gameObject, null);
+            AddPrefabCall(button, (MonoBehaviour)onClick.Target, onClick.Method.Name);
+            return button;
+        }
+
+        private static void AddPrefabCall(Selectable source, MonoBehaviour target, string method)
+        {
+            var call = source.gameObject.AddComponent<PrefabCall>();
+            call.Source = source;
+            call.Target = target;
+            call.Method = method;
+        }
+
         private static Toggle NewToggle(Transform parent, string name, UnityAction onValueChanged)
         {
             var toggle = New<Toggle>(parent, name);
             toggle.onValueChanged.AddListener(isOn => onValueChanged());
             return toggle;
+        }
+    }
+
+    /// <summary>
+    /// A call of a prefab's button or dropdown, kept as the scene keeps its calls: the target and the method's name.
+    /// Instantiate copies it with the target pointed at the copy, and the copy adds the listener when it wakes.
+    /// </summary>
+    public class PrefabCall : MonoBehaviour
+    {
+        public Selectable Source;
+        public MonoBehaviour Target;
+        public string Method;
+
+        private void Awake()
+        {
+            if (Source is TMP_Dropdown dropdown)
+            {
+                // the dropdown passes itself, as the scene's call does
+                var changed = (UnityAction<TMP_Dropdown>)Delegate.CreateDelegate(typeof(UnityAction<TMP_Dropdown>), Target, Method);
+                dropdown.onValueChanged.AddListener(value => changed(dropdown));
+            }
+            else
+            {
+                ((Button)Source).onClick.AddListener((UnityAction)Delegate.CreateDelegate(typeof(UnityAction), Target, Method));
+            }
         }
     }
 }

@@ -279,17 +279,14 @@ namespace Game.Hud
 
                 convertText += $"The train will change to <b>{scheduledTrain.ConvertsTo.ReportingNumber}</b> in the last station.";
             }
-            else
+            else if (train != null && train.WaitingForReuse)
             {
                 if (convertText != string.Empty)
                 {
                     convertText += "\n";
                 }
 
-                if (train != null && train.WaitingForReuse)
-                {
-                    convertText += "Train waits for a contract that reuses it.";
-                }
+                convertText += "Train waits for a contract that reuses it.";
             }
 
             if (convertText == string.Empty)
@@ -365,6 +362,11 @@ namespace Game.Hud
 
             if (trainSchedule.Origin != null)
             {
+                if (trainSchedule.IsPrototype)
+                {
+                    destinationList.Add(Instantiate(DestinationLinePrefab, Destinations.transform, false).GetComponent<Destination>());
+                }
+
                 var originStop = destinationList[stopIndex];
                 originStop.SetCustomDestination($"<i>from</i> {trainSchedule.Origin}");
                 stopIndex++;
@@ -441,7 +443,7 @@ namespace Game.Hud
             }
 
             Train.ToggleShunting();
-            Shunting.image.color = Train.OperationMode == OperationMode.Shunting ? Color.white : Colors.HighlightedColor;
+            Shunting.image.color = Train.OperationMode == OperationMode.Shunting ? Colors.HighlightedColor : Color.white;
         }
 
         [UsedImplicitly]
@@ -468,7 +470,9 @@ namespace Game.Hud
 
         private void FillPrototypeDestinationTable()
         {
-            Train.Stops.ForEach(station =>
+            // a train that has not spawned yet shows the stops of its schedule
+            var stops = Train != null ? Train.Stops : ScheduledTrain.Visits;
+            stops.ForEach(station =>
                 {
                     var trainStop = Instantiate(DestinationLinePrefab, Destinations.transform, false).GetComponent<Destination>();
                     trainStop.SetDestination(station, Train);
@@ -477,8 +481,8 @@ namespace Game.Hud
             );
 
             // fill the contract table
-            var c = Train.Schedule.Contract;
-            var plannedStops = Train.Stops.Select(visit => visit.Station).ToList();
+            var c = Train != null ? Train.Schedule.Contract : ScheduledTrain.Contract;
+            var plannedStops = stops.Select(visit => visit.Station).ToList();
             if (c != null && !plannedStops.Remove(c.Origin.Station))
             {
                 var cOriginStop = Instantiate(DestinationLinePrefab, Destinations.transform, false).GetComponent<Destination>();

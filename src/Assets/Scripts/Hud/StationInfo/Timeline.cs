@@ -143,7 +143,7 @@ namespace Game.Hud.StationInfo
             );
 
             var label = minTime + TimeSpan.FromMinutes(10 - minTime.Minutes % 10);
-            label = new TimeSpan(label.Hours, label.Minutes, 0);
+            label = new TimeSpan(label.Days, label.Hours, label.Minutes, 0);
 
             for (int i = 0; i < 6; i++)
             {

@@ -30,6 +30,7 @@ namespace Game.Hud.Menu
 			var needed = ResearchController.GetAutomationByCategory(category).GetEnumerator();
 			var wasTransition = false;
 			var extraItem = false;
+			var items = 0;
 
 			foreach (Transform child in categoryHolder.transform)
 			{
@@ -52,6 +53,7 @@ namespace Game.Hud.Menu
 					{
 						item.Item = needed.Current;
 					}
+					items++;
 				}
 
 				wasTransition = true;
@@ -60,9 +62,14 @@ namespace Game.Hud.Menu
 			while (needed.MoveNext())
 			{
 				NewItem(categoryHolder, needed.Current);
+				items++;
 			}
 
-			Destroy(categoryHolder.transform.GetChild(categoryHolder.transform.childCount - 1).gameObject);
+			// no arrow after the last item (the children beyond it are extra ones)
+			if (items > 0)
+			{
+				Destroy(categoryHolder.transform.GetChild(2 * items - 1).gameObject);
+			}
 
 			needed.Dispose();
 		}

@@ -22,7 +22,7 @@ namespace Game.Hud.Menu
 
 		public void OnPointerExit(PointerEventData eventData)
 		{
-			if (Button.interactable && previousText == null) { return; }
+			if (previousText == null) { return; }
 
 			Text.SetText(previousText);
 			previousText = null;

@@ -59,8 +59,9 @@ namespace Game.Hud.Menu
             Contract.Automation.Remove(trainAutomation);
             AutomationController.CurrentlyEditedAutomation = null;
 
-            if (trainAutomation.Selected)
-                ItemsHolder.transform.GetChild(0).GetComponent<AutomationPanelItem>().TrainAutomation.Selected = true;
+            // the items are recreated in the next Update: select the first remaining automation itself
+            if (trainAutomation.Selected && Contract.Automation.Any())
+                Contract.Automation.First().Selected = true;
         }
 
         private AutomationPanelItem NewAutomation(TrainAutomation trainAutomation)
