@@ -1,9 +1,12 @@
 using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
+using Game.Board;
 using Game.Board.Build;
 using Game.Hud;
 using Game.Railroad;
 using Game.Schedule;
+using Game.Topology;
 using Game.Train;
 using InputControl;
 using NUnit.Framework;
@@ -184,6 +187,113 @@ namespace IntegrationTests
             GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Bulldoze);
             yield return LeftClick(3, 6);
             CollectionAssert.IsEmpty(GameController.GameGrid.GetBuildDestinations());
+        }
+
+        [UnityTest]
+        public IEnumerator TrainDrawnInItsPlaceThroughAutoBlockAndDarkInSink()
+        {
+            SetupScene();
+            GameController.LevelController.LoadLevelFromFile("campaign");
+            GameController.GameBoard.ActivateAll();
+            routingInput.TrackMiddleClicked(StationRepository.GetStationByName("Bubny").Tracks[2].BoardTrack);
+            var train = GameController.TrainController.Trains.Last();
+            routingInput.SemaphoreLeftClicked(GetBoardSemaphore(3, 29));
+            routingInput.TrackLeftClicked(StationRepository.GetStationByName("Holesovice").Tracks[1].BoardTrack);
+            GameController.TimeController.TimeFaster();
+            var mesh = train.BoardTrain.TrainMesh.GetComponent<MeshFilter>().mesh;
+            var locomotiveColor = GameController.Colors.LocomotiveColor;
+            while (!train.InSink)
+            {
+                yield return null;
+                var colors = mesh.colors;
+                var locomotive = mesh.vertices.Where((vertex, i) => colors[i] == locomotiveColor).ToList();
+                var cars = mesh.vertices.Where((vertex, i) => colors[i] != locomotiveColor).ToList();
+                if (locomotive.Any() && cars.Any())
+                {
+                    // eastbound: the cars are drawn behind the locomotive, not over it
+                    Assert.LessOrEqual(cars.Max(vertex => vertex.x), locomotive.Min(vertex => vertex.x) + 0.01f);
+                }
+            }
+            Assert.IsFalse(train.BoardTrain.LightHolder.gameObject.activeSelf);
+        }
+
+        [Test]
+        public void OverlayStartsAtTrackPointItsOffsetReaches()
+        {
+            var points = new List<Vector3> { Vector3.zero, new Vector3(96, 0, 0), new Vector3(192, 0, 0) };
+            CollectionAssert.AreEqual(new[] { new Vector3(96, 0, 0), new Vector3(144, 0, 0) },
+                BoardConnection.Overlay(points, 96, 48).Select(point => point - TrainMetrics.Elevator));
+        }
+
+        [UnityTest]
+        public IEnumerator AutoBlockLabelShowsEachTrainInTurn()
+        {
+            SetupScene();
+            GameController.LevelController.LoadLevelFromFile("tutorial2");
+            var semaphore = GetBoardSemaphore(5, 15).Semaphore;
+            var autoBlock = (AutoBlock) NodeRepository.GetNodeByName("Node:AutoBlock:21:4");
+            GameController.TimeController.TimeFaster();
+            for (var i = 0; i < 3; i++)
+            {
+                routingInput.TrackMiddleClicked(GetBoardTrackFromGrid(5, 10));
+                while (GameController.Interlocking.CreatePath(semaphore, autoBlock, false) == null)
+                {
+                    yield return null;
+                }
+                while (GetBoardTrackFromGrid(5, 10).Track.Trains.Any())
+                {
+                    yield return null;
+                }
+            }
+            while (autoBlock.TrainInBlock.Values.Where(train => train != null).Distinct().Count() < 3)
+            {
+                yield return null;
+            }
+
+            var shown = new HashSet<Game.Train.Train>();
+            for (var i = 0; i < 3; i++)
+            {
+                autoBlock.BoardAutoBlock.LabelClicked();
+                shown.Add(trainInfo.Train);
+            }
+            Assert.AreEqual(3, shown.Count);
+        }
+
+        [Test]
+        public void LevelLoadedAgainWiresOnlyItsOwnAutoBlocks()
+        {
+            SetupScene();
+            GameController.LevelController.LoadLevelFromFile("campaign");
+            GameController.LevelController.LoadLevelFromFile("campaign");
+            var bubny = StationRepository.GetStationByName("Bubny");
+            CollectionAssert.AreEqual(new[] { NodeRepository.GetNodeByName("Node:AutoBlock:29:3") },
+                GameController.GameBoard.StationsTopology.NeighboursConnectionValues(bubny));
+        }
+
+        [Test]
+        public void TrackWithFreeEndsSplitAndLookedAlong()
+        {
+            SetupScene();
+            var board = GameController.GameBoard;
+            var track = board.CreateTrack(new List<Vector2> { new Vector2(30, 0), new Vector2(34, 0) });
+            var semaphore = board.SplitTrackWithSemaphore(new Vector2(32, 0), track.BoardTrack, Semaphore.SemaphoreType.Auto);
+            var tracks = semaphore.Connections.ToArray();
+            CollectionAssert.AreEqual(new Node[] { tracks[0], semaphore, tracks[1] }, tracks[0].NodesAhead(0, 1000, semaphore));
+
+            var @switch = board.CreateSwitch(new Vector2(36, 0));
+            Node.Connect(@switch, board.CreateTrack(new List<Vector2> { new Vector2(36, 0), new Vector2(38, 0) }));
+            Assert.IsTrue(@switch.Incomplete);
+        }
+
+        [Test]
+        public void RouteWithoutMoveHasNoLengthAndNoWayHasNoRoute()
+        {
+            var graph = new TopologyGraph<string, string>(new HashSet<TopologyNode<string, string>>
+                { new TopologyNode<string, string>("a"), new TopologyNode<string, string>("b") });
+            var distances = new DistanceMatrix<string, string>();
+            distances.ConstructWithoutShunting(graph);
+            Assert.AreEqual(0, distances.FindRoute("a", "a").Distance);
+            Assert.IsNull(distances.FindRoute("a", "b"));
         }
 
         private Station LoadShuntingTest()

@@ -354,16 +354,6 @@ namespace UnityEngine
         public Collider collider => null;
     }
 
-    public struct Resolution
-    {
-        internal Resolution(int height)
-        {
-            this.height = height;
-        }
-
-        public int height { get; }
-    }
-
     [Serializable]
     public struct LayerMask
     {

@@ -67,8 +67,7 @@ namespace UnityEngine
     public static class Screen
     {
         public static int width => 1920;
-        internal static int height => 1080;
-        public static Resolution currentResolution => new Resolution(height);
+        public static int height => 1080;
     }
 
     public static class Resources

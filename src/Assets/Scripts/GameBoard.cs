@@ -130,14 +130,14 @@ namespace Game.Board
             newPoint.Active = true;
             Node.Connect(oldTrack.EndPoints[0], firstTrack);
             Node.Connect(newPoint, firstTrack);
-            if (switchConnections.ContainsKey(oldTrack.EndPoints[0]))
+            if (oldTrack.EndPoints[0] != null && switchConnections.ContainsKey(oldTrack.EndPoints[0]))
             {
                 Switch switch1 = (Switch)oldTrack.EndPoints[0];
                 switch1.SetConnected(firstTrack, switchConnections[oldTrack.EndPoints[0]]);
             }
             Node.Connect(oldTrack.EndPoints[1], secondTrack);
             Node.Connect(newPoint, secondTrack);
-            if (switchConnections.ContainsKey(oldTrack.EndPoints[1]))
+            if (oldTrack.EndPoints[1] != null && switchConnections.ContainsKey(oldTrack.EndPoints[1]))
             {
                 Switch switch1 = (Switch)oldTrack.EndPoints[1];
                 switch1.SetConnected(secondTrack, switchConnections[oldTrack.EndPoints[1]]);
@@ -347,7 +347,7 @@ namespace Game.Board
 
             var autoBlock = ScriptableObject.CreateInstance<AutoBlock>();
             autoBlock.InitAutoBlock(board, blocks);
-            autoBlock.SetName(first.x, last.y);
+            autoBlock.SetName(first.x, first.y);
             board.Refresh();
             GameController.NodeRepository.AddNode(autoBlock);
             return autoBlock;

@@ -39,7 +39,7 @@ namespace Game.Board
 
         public override string ToString()
         {
-            return string.Format(@"Endpoint with {0}", typeof(Point).Name);
+            return string.Format(@"Endpoint with {0}", Point?.GetType().Name);
         }
     }
 

@@ -19,6 +19,7 @@ namespace Game.Board
         public LevelInstance LoadBoardForLevel(LevelData levelData)
         {
             Endpoints = new EndpointRegistry();
+            AutoBlockByRef.Clear();
             visitedDirections = new Dictionary<GridCell, byte>();
             for (var c = 0; c < GameGrid.ColumnsCount(); c++)
             {

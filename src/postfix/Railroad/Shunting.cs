@@ -55,7 +55,7 @@ namespace Game.Railroad {
                 }
 
                 // Do not try to merge trains that cannot move
-                if (t1.Start == 0.0f || t2.End == 0.0f) {
+                if (t1.Start == 0.0f || t2.End == Track.Length) {
                     return empty;
                 }
                 return new List<Train.Train[]> { new[] { t1.Train, t2.Train }};

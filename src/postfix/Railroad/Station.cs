@@ -133,7 +133,7 @@ namespace Game.Railroad {
         }
 
         public StationBuilder AddWeight(TrainType trainType, string weight) {
-            Weights[trainType] = double.Parse(weight);
+            Weights[trainType] = double.Parse(weight, System.Globalization.CultureInfo.InvariantCulture);
             return this;
         }
 

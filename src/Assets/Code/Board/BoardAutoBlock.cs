@@ -188,11 +188,17 @@ namespace Game.Board
                 
                 default:
                     Train.Train trainToDisplay = null;
+                    Train.Train firstTrain = null;
                     foreach(KeyValuePair<int, Train.Train> trainSensor in AutoBlock.TrainInBlock)
                     {
                         if (trainSensor.Value == null)
                         {
                             continue;
+                        }
+
+                        if (firstTrain == null)
+                        {
+                            firstTrain = trainSensor.Value;
                         }
 
                         if (trainSensor.Value == lastSelectedTrain)
@@ -201,8 +207,18 @@ namespace Game.Board
                             continue;
                         }
                         
-                        trainToDisplay = trainSensor.Value;
-                        break;
+                        // the train after the last selected one
+                        if (trainToDisplay == lastSelectedTrain)
+                        {
+                            trainToDisplay = trainSensor.Value;
+                            break;
+                        }
+                    }
+
+                    // after the last train in the block, start again with the first one
+                    if (trainToDisplay == null || trainToDisplay == lastSelectedTrain)
+                    {
+                        trainToDisplay = firstTrain;
                     }
 
                     if (trainToDisplay == null)

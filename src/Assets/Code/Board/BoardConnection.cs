@@ -228,6 +228,7 @@ namespace Game.Board
                     {
                         overlay.Add(point2);
                         anyOverlaySet = true;
+                        continue;
                     }
 
                     if (leftOverOffset < distance)

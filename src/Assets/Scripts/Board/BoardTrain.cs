@@ -158,8 +158,8 @@ namespace Game.Board
 
             #endregion
 
-            //if train is in yard
-            if (Train.Head is AutoBlock)
+            //if train is in yard or in sink
+            if (Train.Head is AutoBlock || Train.InSink)
             {
                 TrainText.gameObject.SetActive(false);
                 LightHolder.gameObject.SetActive(false);
@@ -390,8 +390,8 @@ namespace Game.Board
             var autoBlock = nodesToOverlay.First() as AutoBlock;
             if (autoBlock != null) // The track we're overlaying has an autoblock on it
             {
-                length -= autoBlock.Length - offset;
-                offset = 0f;
+                length -= Mathf.Max(autoBlock.Length - offset, 0f);
+                offset = Mathf.Max(offset - autoBlock.Length, 0f);
 
                 // Remove two from the list
                 nodesToOverlay = nodesToOverlay.Skip(2).ToList();
@@ -409,8 +409,8 @@ namespace Game.Board
             var sink = nodesToOverlay.First() as Sink;
             if (sink != null) // The track we're overlaying has a Sink on it
             {
-                length -= sink.Length - offset;
-                offset = 0f;
+                length -= Mathf.Max(sink.Length - offset, 0f);
+                offset = Mathf.Max(offset - sink.Length, 0f);
 
                 // Remove only one from the list
                 nodesToOverlay = nodesToOverlay.Skip(1).ToList();
@@ -481,7 +481,7 @@ namespace Game.Board
             {
                 unchecked
                 {
-                    return (Prototype.GetHashCode() * 397) ^ Overlay?.GetHashCode() ?? 0;
+                    return Overlay.Aggregate(Prototype.GetHashCode(), (hash, point) => (hash * 397) ^ point.GetHashCode());
                 }
             }
 

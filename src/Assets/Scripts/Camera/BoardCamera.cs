@@ -43,6 +43,7 @@ public class BoardCamera : MonoBehaviour
     public void ZoomToDisplayWhole(int height)
     {
         this.mainCamera.orthographicSize = PixelPerfectZoom(height / mainCamera.aspect);
+        this.trackPixelHeight = null;
     }
 
     public void ZoomToBound(Bounds bounds)
@@ -56,7 +57,7 @@ public class BoardCamera : MonoBehaviour
     {
         Vector3 direction = new Vector3(xDelta, 0, zDelta).normalized;
         float amount = Mathf.Max(Mathf.Abs(xDelta), Mathf.Abs(zDelta));
-        float speed = Mathf.Lerp(this.moveSpeedMinZoom, this.moveSpeedMaxZoom, this.Zoom) * amount * Time.deltaTime;
+        float speed = Mathf.Lerp(this.moveSpeedMinZoom, this.moveSpeedMaxZoom, (TrackPixelHeight(this.Zoom) - 1) / 3f) * amount * Time.deltaTime;
         this.CameraPosition = this.PixelPerfectPosition(this.CameraPosition + direction * speed);
     }
 
@@ -130,12 +131,12 @@ public class BoardCamera : MonoBehaviour
 
     private static float OrtographicSizeForTrackWidth(int trackWidth)
     {
-        return Screen.currentResolution.height * 8f / 2f / trackWidth;
+        return Screen.height * 8f / 2f / trackWidth;
     }
 
     private static float TrackPixelHeight(float orthographicSize)
     {
-        return Screen.currentResolution.height * 8f / 2f / orthographicSize;
+        return Screen.height * 8f / 2f / orthographicSize;
     }
 
     [Serializable]
@@ -158,6 +159,7 @@ public class BoardCamera : MonoBehaviour
         {
             boardCamera.CameraPosition = new Vector3(x, y, z);
             boardCamera.Zoom = zoom;
+            boardCamera.trackPixelHeight = null;
         }
     }
 }

@@ -31,7 +31,7 @@ namespace Game.Railroad
                 Math.Min(Speeds[MaxSpeedIdx], Shunting.MaxSpeedKmph) : 
                 Speeds[MaxSpeedIdx];
 
-        public bool Upgradable => MaxSpeedKmph < Speeds.Last();
+        public bool Upgradable => MaxSpeedIdx < Speeds.Count - 1;
 
         public static readonly List<int> Speeds = new List<int>()
         {

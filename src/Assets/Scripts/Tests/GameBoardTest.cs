@@ -88,8 +88,8 @@ namespace IntegrationTests
             GameController.GameBoard.RemoveSemaphore(GetBoardSemaphore(3, 10));
             nodesCount -= 2;
             Assert.AreEqual(nodesCount, NodeRepository.GetNodes().Count);
-            BoardTrack left = GetBoardTrackFromGrid(5, 18);
-            BoardTrack right = GetBoardTrackFromGrid(7, 18);
+            BoardTrack left = GetBoardTrackFromGrid(3, 9);
+            BoardTrack right = GetBoardTrackFromGrid(3, 11);
             Assert.AreEqual(left, right);
             yield return null;
         }

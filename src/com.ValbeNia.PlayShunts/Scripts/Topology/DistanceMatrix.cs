@@ -123,6 +123,10 @@ namespace Game.Topology
 		}
 		private static RoutingResult ShortestRouting(List<RoutingResult>routingResults)
 		{
+			if (routingResults.All(routing => routing == null))
+			{
+				return null;
+			}
 			int minDistance = routingResults.Where(routing => routing != null).Min(routing => routing.Distance);
 			return routingResults.First(routing => routing != null && routing.Distance == minDistance);
 		}
@@ -201,6 +205,12 @@ namespace Game.Topology
 						tracedBack = backTrack[tracedBack];
 					}
 					path.Reverse();
+					if (secondToLast == null)
+					{
+						// no move at all: the route keeps the direction of the layer it starts in
+						var layerDirection = westgoingTopologyGraph.NodesIdx[origin.Value] == origin ? RailroadDirection.West : RailroadDirection.East;
+						return new RoutingResult(layerDirection, distance, path);
+					}
 					var connection = origin.Neighbours[secondToLast];
 					RailroadDirection direction = connection.OutgoingDirection(origin);
 					return new RoutingResult(direction, distance, path);

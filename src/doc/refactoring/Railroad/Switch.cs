@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace Game.Railroad {
     public class Switch : Point {
-        private List<Link> possibleLinks;
+        private List<Link> possibleLinks = new List<Link>();
         private Link linked;
 
         public BoardSwitch BoardSwitch;

@@ -132,6 +132,7 @@ namespace Game.Board.Build
 					Destroy(cells[i][j].gameObject);
 				}
 			}
+			Destroy(voidCell.gameObject);
 			cells = null;
 		}
 

@@ -135,7 +135,7 @@ namespace Game.Railroad {
                     }
                 }
 
-                Connection nextConnection = nextPoint.GetNextInPath(current);
+                Connection nextConnection = nextPoint != null ? nextPoint.GetNextInPath(current) : null;
                 if (nextConnection != null) {
                     nextPoint = nextConnection.GetNextInPath(nextPoint);
                 }
