@@ -187,8 +187,8 @@ namespace Game.Hud.Menu
 
 			if (contract != null)
 			{
-				var training = contract.Automation.FirstOrDefault();
-				GameController.AutomationModeOn(training);
+				var trainAutomation = contract.Automation.FirstOrDefault();
+				GameController.AutomationModeOn(trainAutomation);
 			}
 
 			AutomationPanel.gameObject.SetActive(!wasOpen);
@@ -313,7 +313,7 @@ namespace Game.Hud.Menu
 			Debug
 		}
 
-		private void ResearchCompleted(object[] arg0)
+		private void ResearchCompleted(object[] args)
 		{
 			TrainsButton.interactable = ResearchController.HasResearched(ResearchController.Research.NotificationTrains);
 		}
