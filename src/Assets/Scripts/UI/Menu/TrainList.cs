@@ -28,10 +28,10 @@ namespace Game.Hud.Menu
 				any = true;
 			});
 			
-			nonUpdatedTrains.ForEach(reportingNumber =>
+			nonUpdatedTrains.ForEach(id =>
 			{
-				items[reportingNumber].Clear();
-				items.Remove(reportingNumber);
+				items[id].Clear();
+				items.Remove(id);
 			});
 			
 			ZeroText.gameObject.SetActive(!any);
