@@ -63,15 +63,15 @@ namespace Game.Hud
 
 		private void Fade()
 		{
-			var fadeIn = 5f;
+			var fadeDuration = 5f;
 			var animationTime = UnityEngine.Time.realtimeSinceStartup - animationStarted;
-			if (animationTime > fadeIn)
+			if (animationTime > fadeDuration)
 			{
 				displayedMessage = null;
 			}
 
 			var group = GetComponent<CanvasGroup>();
-			group.alpha = (1-animationTime / fadeIn);
+			group.alpha = (1-animationTime / fadeDuration);
 			group.blocksRaycasts = true;
 			group.interactable = true;
 		}
