@@ -118,13 +118,13 @@ namespace Game.Hud.StationInfo
                 .OrderByDescending(pair => pair.Value.BoardTrack.GridTrackPoints[0].y)
                 .Select(pair =>
                 {
-                    var stationIndex = pair.Key;
+                    var trackNumber = pair.Key;
                     var track = pair.Value;
 
                     var platform = Instantiate(TimelinePlatformPrefab, PlatformsHolder.transform, false);
-                    platform.Init(stationIndex, track.Active);
+                    platform.Init(trackNumber, track.Active);
 
-                    return new KeyValuePair<int, TimelinePlatform>(stationIndex, platform);
+                    return new KeyValuePair<int, TimelinePlatform>(trackNumber, platform);
                 })
                 .ToDictionary(pair => pair.Key, pair => pair.Value);
 
@@ -165,10 +165,10 @@ namespace Game.Hud.StationInfo
 
         private void UpdateTrains()
         {
-            var stationWaitingTime = TimeController.CurrentTime - tenMinutes - oneMinute;
-            var stationEnabledFrom = TimeController.CurrentTime + tenMinutes + tenMinutes + oneMinute;
+            var displayedFrom = TimeController.CurrentTime - tenMinutes - oneMinute;
+            var displayedTo = TimeController.CurrentTime + tenMinutes + tenMinutes + oneMinute;
 
-            var trainsList = Timetable.ByStation(Station, stationWaitingTime, stationEnabledFrom);
+            var trainsList = Timetable.ByStation(Station, displayedFrom, displayedTo);
 
             MostImportantDisplayedTrain = Station.WaitingTrains.Any() ? Station.WaitingTrains.First() : trainsList.FirstOrDefault();
 
