@@ -34,9 +34,7 @@ namespace Game.Hud
                 HideMessage();
 
 
-            var coroutineImmediate = SetTextNow(message);
-
-            StartCoroutine(coroutineImmediate);
+            StartCoroutine(SetTextNow(message));
         }
 
         private IEnumerator SetText(string message)

@@ -227,9 +227,7 @@ namespace Game.Hud.Menu
 
         private TrainAutomation.AutomationType OptionToAutomationType(string text)
         {
-            var key = typeToText.First(pair => pair.Value == text).Key;
-
-            return key;
+            return typeToText.First(pair => pair.Value == text).Key;
         }
 
         private void ResearchCompleted(object[] args)
