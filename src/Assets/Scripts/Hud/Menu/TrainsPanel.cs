@@ -30,17 +30,17 @@ namespace Game.Hud.Menu
 
 		private IEnumerable<TrainsPanelItem.DisplayableItem> AtSemaphore
 		{
-			get { return TrainController.Trains.Where(train => train.StopReasons.Contains(StopReason.Semaphore) && train.NextStation() != null && !train.AdHoc).Select(train => (TrainsPanelItem.DisplayableItem) new DisplayableTrain(train, this)); }
+			get { return TrainController.Trains.Where(train => train.StopReasons.Contains(StopReason.Semaphore) && train.NextStation() != null && !train.AdHoc).Select(train => new DisplayableTrain(train, this)); }
 		}
 
 		private IEnumerable<TrainsPanelItem.DisplayableItem> WaitingToEnter
 		{
-			get { return TrainController.WaitingToEnter.GroupBy(train => train.FirstStation).Select(trains => (TrainsPanelItem.DisplayableItem) new DisplayableScheduledTrain(trains.First(), this)); }
+			get { return TrainController.WaitingToEnter.GroupBy(train => train.FirstStation).Select(trains => new DisplayableScheduledTrain(trains.First(), this)); }
 		}
 
 		private IEnumerable<TrainsPanelItem.DisplayableItem> JustArrived
 		{
-			get { return TrainController.Trains.Where(train => train.Schedule.Visits.Any() && train.Head is Track && ((Track) train.Head).Station == train.Schedule.Visits.First().Station && (train.Stops.FirstOrDefault() == null || train.Stops.First().Departed == false)).Select(train => (TrainsPanelItem.DisplayableItem)new DisplayableTrain(train, this)); }
+			get { return TrainController.Trains.Where(train => train.Schedule.Visits.Any() && train.Head is Track && ((Track) train.Head).Station == train.Schedule.Visits.First().Station && (train.Stops.FirstOrDefault() == null || train.Stops.First().Departed == false)).Select(train => new DisplayableTrain(train, this)); }
 		}
 
 		private class DisplayableTrain : TrainsPanelItem.DisplayableItem
