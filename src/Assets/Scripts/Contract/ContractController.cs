@@ -48,8 +48,8 @@ namespace Game.Contract {
             AutoAccept = true;
         }
 
-        private void LevelStarted(object[] arg0) {
-            var levelDef = (LevelDefinition)arg0[0];
+        private void LevelStarted(object[] args) {
+            var levelDef = (LevelDefinition)args[0];
             if (GameController.StationRepository.GetStations().Any()) {
                 noReverseDistances.ConstructWithoutReversing(GameBoard.StationsTopology);
                 noShuntingDistances.ConstructWithoutShunting(GameBoard.StationsTopology);
@@ -140,8 +140,8 @@ namespace Game.Contract {
                 return;
             }
             // from trial, we already know the initial routing, so try to select matching track for it (not to start in opposite direction)
-            int reminder = contract.RoutingResult.InitialDirection == RailroadDirection.A ? 0 : 1;
-            var sameOddityTrack = originTracks.Select(i => (int?)i).FirstOrDefault(track => track % 2 == reminder && track != null);
+            int parity = contract.RoutingResult.InitialDirection == RailroadDirection.A ? 0 : 1;
+            var sameOddityTrack = originTracks.Select(i => (int?)i).FirstOrDefault(track => track % 2 == parity && track != null);
             if (!sameOddityTrack.HasValue) {
                 RunTrial(contract, originTracks.First());
             } else {
@@ -398,8 +398,7 @@ namespace Game.Contract {
             if (contract.Prototype == null) {
                 return;
             }
-            var prototypeInOrigin = contract.PrototypeInOrigin;
-            if (prototypeInOrigin) {
+            if (contract.PrototypeInOrigin) {
                 TrainController.DisposeTrain(contract.Prototype);
             }
             contract.Prototype.Schedule.Contract = null;
@@ -410,12 +409,12 @@ namespace Game.Contract {
             return noShuntingDistances.FindRoute(origin, destination);
         }
 
-        public DistanceMatrix<Station, AutoBlock>.RoutingResult DetermineNoShuntingRouting(Contract randomContract) {
-            return noShuntingDistances.FindRoute(randomContract.Origin.Station, randomContract.MandatoryStop?.Station, randomContract.Destination.Station);
+        public DistanceMatrix<Station, AutoBlock>.RoutingResult DetermineNoShuntingRouting(Contract contract) {
+            return noShuntingDistances.FindRoute(contract.Origin.Station, contract.MandatoryStop?.Station, contract.Destination.Station);
         }
 
-        public DistanceMatrix<Station, AutoBlock>.RoutingResult DetermineBidirectionalRouting(Contract randomContract) {
-            return bidirectionalDistances.FindRoute(randomContract.Origin.Station, randomContract.MandatoryStop?.Station, randomContract.Destination.Station);
+        public DistanceMatrix<Station, AutoBlock>.RoutingResult DetermineBidirectionalRouting(Contract contract) {
+            return bidirectionalDistances.FindRoute(contract.Origin.Station, contract.MandatoryStop?.Station, contract.Destination.Station);
         }
 
         public void Clear() {
