@@ -319,7 +319,7 @@ namespace Game.Contract {
         }
 
         public static int Round(double value, int range) {
-            return (int) Math.Round((double) value / range) * range;
+            return (int) Math.Round(value / range) * range;
         }
 
         private Station RandomStation(bool borderStation, TrainType trainType) {
