@@ -200,8 +200,7 @@ namespace Game.Contract
                 StationVisit destinationFromPrototype = this.destinationFromPrototype == null
                     ? null
                     : this.destinationFromPrototype.Load();
-                Contract contract = new Contract(trainType, reuseMode, ContractNumber, origin, destination, mandatoryStop, stopsAtEveryStation, period, count, offeredUntil) { Status = status, PaymentPerTrain = paymentPerTrain, DelayPenalization = delayPenalization, WrongPlatformPenalization = wrongPlatformPenalization, OriginFromPrototype = originFromPrototype, DestinationFromPrototype = destinationFromPrototype, DispatchedCount = dispatchedCount };
-                return contract;
+                return new Contract(trainType, reuseMode, ContractNumber, origin, destination, mandatoryStop, stopsAtEveryStation, period, count, offeredUntil) { Status = status, PaymentPerTrain = paymentPerTrain, DelayPenalization = delayPenalization, WrongPlatformPenalization = wrongPlatformPenalization, OriginFromPrototype = originFromPrototype, DestinationFromPrototype = destinationFromPrototype, DispatchedCount = dispatchedCount };
             }
 
             public void LoadAutomation(Contract contract)
