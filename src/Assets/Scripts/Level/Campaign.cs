@@ -134,7 +134,7 @@ namespace Game.Level {
             EventManager.StartListening("trainSpawned", Step1, true);
         }
 
-        private void Step1(object[] arg0) {
+        private void Step1(object[] args) {
             Step1Repeatable();
         }
 
