@@ -148,12 +148,12 @@ namespace Game.Level
             {
                 timeController.TimeNormal();
                 EventManager.StopListening("pathCreated", createdC2E1);
-                var node35 = nodeRepository.GetNodeByName("Node:Semaphore:4:3");
-                var node36 = nodeRepository.GetNodeByName("Node:Track:2:13,2-18,2");
-                interlocking.CreatePath((Semaphore) node35, (Connection) node36, false);
-                var node37 = nodeRepository.GetNodeByName("Node:Semaphore:18:2");
-                var node38 = nodeRepository.GetNodeByName("Node:Track:2:28,2-33,2");
-                interlocking.CreatePath((Semaphore) node37, (Connection) node38, false);
+                var westSemaphore = nodeRepository.GetNodeByName("Node:Semaphore:4:3");
+                var centralTrack2 = nodeRepository.GetNodeByName("Node:Track:2:13,2-18,2");
+                interlocking.CreatePath((Semaphore) westSemaphore, (Connection) centralTrack2, false);
+                var centralSemaphore2 = nodeRepository.GetNodeByName("Node:Semaphore:18:2");
+                var eastTrack2 = nodeRepository.GetNodeByName("Node:Track:2:28,2-33,2");
+                interlocking.CreatePath((Semaphore) centralSemaphore2, (Connection) eastTrack2, false);
                 //show dialog here
                 var node = nodeRepository.GetNodeByName("Node:Semaphore:4:3");
                 progress.ShowHint(node,
