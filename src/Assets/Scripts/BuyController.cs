@@ -72,10 +72,10 @@ namespace Game
             {
                 //research:
                 upgrades.DisplayConnectionsForUpgrade();
-                GameController.NodeRepository.GetNodes().OfType<Semaphore>().ForEach(swich =>
+                GameController.NodeRepository.GetNodes().OfType<Semaphore>().ForEach(semaphore =>
                 {
                     //hide semaphores
-                    swich.BoardSemaphore.Hide();
+                    semaphore.BoardSemaphore.Hide();
                 });
             }
 
