@@ -78,9 +78,9 @@ namespace Game
                 }
             
                 //check if this station really neighbours with one of bought stations
-                IEnumerable<Station> ns = parent.GameBoard.StationsTopology.Neighbours(track.Station);
+                IEnumerable<Station> neighbours = parent.GameBoard.StationsTopology.Neighbours(track.Station);
                 if (!boughtStations.Contains(track.Station) &&
-                    !boughtStations.Intersect(ns).Any())
+                    !boughtStations.Intersect(neighbours).Any())
                 {
                     return ConnectionBuyingAbility.NOK_OUTSIDE_NEIGHBOURS;
                 }
