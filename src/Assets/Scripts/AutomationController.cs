@@ -64,32 +64,32 @@ namespace Game
             UpdateEntry(semaphore, typeof(ManualSemaphoreAutomationEntry));
             if (semaphore.AllocationState == Node.State.Allocated)
             {
-                semaphore.PathToNextSemaphore().Select(node => node as Switch).Where(svic => svic != null).ForEach(svic =>
+                semaphore.PathToNextSemaphore().Select(node => node as Switch).Where(swich => swich != null).ForEach(swich =>
                 {
-                    UpdateEntry(svic, typeof(SwitchAutomationEntry));
+                    UpdateEntry(swich, typeof(SwitchAutomationEntry));
                 });
             }
         }
 
-        public void SwitchClicked(Switch svic)
+        public void SwitchClicked(Switch swich)
         {
             if (CurrentlyEditedAutomation == null) return;
 
-            RoutingInputController.SwitchLeftClicked(svic.BoardSwitch);
-            UpdateEntry(svic, typeof(SwitchAutomationEntry));
+            RoutingInputController.SwitchLeftClicked(swich.BoardSwitch);
+            UpdateEntry(swich, typeof(SwitchAutomationEntry));
         }
 
-        public void UpdateEntry<T>(T n, System.Type type) where T : Node
+        public void UpdateEntry<T>(T node, System.Type type) where T : Node
         {
-            AutomationEntry automationEntry = CurrentlyEditedAutomation.Entries.FirstOrDefault(entry => Equals(entry.Node, n));
+            AutomationEntry automationEntry = CurrentlyEditedAutomation.Entries.FirstOrDefault(entry => Equals(entry.Node, node));
             if (automationEntry == null)
             {
-                AutomationEntry newEntry = (AutomationEntry) System.Activator.CreateInstance(type, new object[] { n });
+                AutomationEntry newEntry = (AutomationEntry) System.Activator.CreateInstance(type, new object[] { node });
                 CurrentlyEditedAutomation.Entries.Add(newEntry);
             }
             else
             {
-                automationEntry.UpdateState(n);
+                automationEntry.UpdateState(node);
             }
         }
 
