@@ -16,17 +16,17 @@ namespace Game
         {
             Bounds totalBounds = new Bounds();
             bool first = false;
-            Renderer[] ns = GameBoard.GetComponentsInChildren<Renderer>();
-            foreach (var n in ns)
+            Renderer[] renderers = GameBoard.GetComponentsInChildren<Renderer>();
+            foreach (var childRenderer in renderers)
             {
                 if (!first)
                 {
-                    totalBounds = n.bounds;
+                    totalBounds = childRenderer.bounds;
                     first = true;
                 }
                 else
                 {
-                    totalBounds.Encapsulate(n.bounds);
+                    totalBounds.Encapsulate(childRenderer.bounds);
                 }
             }
 
@@ -37,25 +37,25 @@ namespace Game
             }
         }
 
-        public void FocusCameraToObjects(List<Node> objs)
+        public void FocusCameraToObjects(List<Node> nodes)
         {
             Bounds totalBounds = new Bounds();
             bool first = false;
-            foreach (var t in objs)
+            foreach (var node in nodes)
             {
-                if (t.GetBoardNode() == null)
+                if (node.GetBoardNode() == null)
                 {
                     continue;
                 }
 
                 if (!first)
                 {
-                    totalBounds = t.GetBoardNode().GetBounds();
+                    totalBounds = node.GetBoardNode().GetBounds();
                     first = true;
                 }
                 else
                 {
-                    totalBounds.Encapsulate(t.GetBoardNode().GetBounds());
+                    totalBounds.Encapsulate(node.GetBoardNode().GetBounds());
                 }
             }
 
