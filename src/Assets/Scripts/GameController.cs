@@ -162,9 +162,9 @@ namespace Game
             }
         }
 
-        public void ShowNextLevelDialog(long milis)
+        public void ShowNextLevelDialog(long seconds)
         {
-            Invoke("ShowNextLevelDialog", milis);
+            Invoke("ShowNextLevelDialog", seconds);
         }
 
         public void ShowGameOverDialog()
@@ -326,8 +326,7 @@ namespace Game
 
         public static DateTime GetSaveGameTime(string saveName)
         {
-            DateTime time = File.GetLastWriteTime(GetSaveName(saveName));
-            return time;
+            return File.GetLastWriteTime(GetSaveName(saveName));
         }
 
         private static string GetSaveName(string saveName)
