@@ -35,7 +35,7 @@ namespace Game
 
         public void Clear()
         {
-            nodes.ForEach(station => UnityEngine.Object.Destroy(station.Value));
+            nodes.ForEach(entry => UnityEngine.Object.Destroy(entry.Value));
             nodes.Clear();
             NodeNum = 0;
         }
