@@ -178,7 +178,7 @@ namespace Game {
         }
 
         public bool IsAvailable(ResearchItem item) {
-            List<ResearchItem> items = GetAutomationByCategory(item.Category).ToList();
+            List<ResearchItem> items = GetResearchByCategory(item.Category).ToList();
             var index = items.IndexOf(item);
 
             return index == 0 || items[index - 1].IsFinished();
@@ -194,14 +194,13 @@ namespace Game {
             CheckCompletion();
         }
 
-        public IEnumerable<ResearchItem> GetAutomationByCategory(ResearchCategory category) {
+        public IEnumerable<ResearchItem> GetResearchByCategory(ResearchCategory category) {
             return ResearchDefinitions.Where(item => item.Category == category);
         }
 
         private ResearchItem GetNotResearchedItem(Research research) {
-            var notResearchedItem = ResearchProgress[research]
+            return ResearchProgress[research]
                 .FirstOrDefault(researchItem => !researchItem.IsFinished());
-            return notResearchedItem;
         }
 
         private void CheckCompletion() {

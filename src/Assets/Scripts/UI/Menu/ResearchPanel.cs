@@ -27,7 +27,7 @@ namespace Game.Hud.Menu
 
 		private void CreateItems(ResearchController.ResearchCategory category, GameObject categoryHolder)
 		{
-			var needed = ResearchController.GetAutomationByCategory(category).GetEnumerator();
+			var needed = ResearchController.GetResearchByCategory(category).GetEnumerator();
 			var wasTransition = false;
 			var extraItem = false;
 			var items = 0;
