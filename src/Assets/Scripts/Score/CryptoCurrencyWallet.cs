@@ -174,8 +174,7 @@ namespace Game.Score
 
             PayForFinishedTrain(train);
             
-            var allVisitsOnTime = train.AllVisitsOnTime;
-            if (allVisitsOnTime)
+            if (train.AllVisitsOnTime)
             {
                 experiencePoints += 1;
                 ResearchController.Advance();
@@ -185,10 +184,10 @@ namespace Game.Score
 
         public void PayForFinishedTrain(Train.Train train)
         {
-            var numberOfCars = train.Schedule.Contract.PaymentPerTrain;
+            var payment = train.Schedule.Contract.PaymentPerTrain;
             // Award points
-            StartCoroutine(NewMessage(train, $"Complete: +{numberOfCars}"));
-            Plus(numberOfCars);
+            StartCoroutine(NewMessage(train, $"Complete: +{payment}"));
+            Plus(payment);
         }
 
         private void TrainDisposed(object[] args)
@@ -354,8 +353,7 @@ namespace Game.Score
                       actualStop.Station.Name + "]:" + realDelta);
             var delayInMinutes = realDelta <= 0 ? 0 : realDelta;
 
-            var score = delayInMinutes * train.Schedule.Contract.DelayPenalization;
-            return score;
+            return delayInMinutes * train.Schedule.Contract.DelayPenalization;
         }
         
         [Serializable]
