@@ -160,9 +160,7 @@ namespace Game.Train
                 return null;
             }
 
-            var stationVisit = Schedule.Visits.Where(stop => object.Equals(stop.Station, station)).Skip(visitedCount).FirstOrDefault();
-
-            return stationVisit;
+            return Schedule.Visits.Where(stop => object.Equals(stop.Station, station)).Skip(visitedCount).FirstOrDefault();
         }
 
         public bool ImplicitUnvisited(Node node) {
@@ -220,10 +218,10 @@ namespace Game.Train
                 return 0f;
             }
             
-            var t1 = speed1 * speed1 / MaxAcceleration / 2; // t1 computed as: x = (v2^2-v1^2)/2.0/a // given a negative
-            var t2 = speed2 * speed2 / MaxAcceleration / 2; // t2 computed as: x = (v2^2-v1^2)/2.0/a // given a negative
+            var distance1 = speed1 * speed1 / MaxAcceleration / 2; // distance1 computed as: x = (v2^2-v1^2)/2.0/a // given a negative
+            var distance2 = speed2 * speed2 / MaxAcceleration / 2; // distance2 computed as: x = (v2^2-v1^2)/2.0/a // given a negative
             
-            return t1 - t2;
+            return distance1 - distance2;
         }
 
         public List<Node> NodesAhead(float distance)
@@ -308,11 +306,9 @@ namespace Game.Train
 
             var currentVisit = Stops.Last();
             var currentStopIndex = Stops.Count(visit => visit.Station.Equals(currentVisit.Station));
-            StationVisit previousVisit = Schedule.Visits.Where(visit => visit.Station.Equals(currentVisit.Station))
+            return Schedule.Visits.Where(visit => visit.Station.Equals(currentVisit.Station))
                 .Skip(currentStopIndex - 1)
                 .FirstOrDefault();
-
-            return previousVisit;
         }
 
         public void AddVisit(StationVisit stationVisit) {
