@@ -425,8 +425,7 @@ namespace Game
 
       if (destroyBoardTrain)
       {
-        BoardTrain boardTrain = train.BoardTrain;
-        Destroy(boardTrain.gameObject);
+        Destroy(train.BoardTrain.gameObject);
       }
 
       EventManager.TriggerEvent("trainDisposed", train);
