@@ -208,9 +208,8 @@ namespace Game.Schedule
         
         public ScheduledTrain Build()
         {
-            var scheduledTrain = new ScheduledTrain(null, reportingNumber, maxSpeed, Stations, Vehicles, prototype, contract)
+            return new ScheduledTrain(null, reportingNumber, maxSpeed, Stations, Vehicles, prototype, contract)
                 { Destination = destination, Origin = origin, KeepAtTerminus = keepAtTerminus };
-            return scheduledTrain;
         }
     }
 }
