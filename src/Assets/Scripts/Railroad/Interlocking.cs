@@ -74,11 +74,11 @@ namespace Game.Railroad
             {
                 var current = path.Route[i];
                 current.AllocationState = Node.State.Allocated;
-                if (current is Switch switchA)
+                if (current is Switch switchPoint)
                 {
                     var previous = path.Route[i - 1];
                     var next = i + 1 >= path.Route.Count ? path.Destination : path.Route[i + 1];
-                    switchA.SetConnected((Connection)previous, (Connection)next);
+                    switchPoint.SetConnected((Connection)previous, (Connection)next);
                 }
                 else if (current is Semaphore semaphore)
                 {

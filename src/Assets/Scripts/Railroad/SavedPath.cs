@@ -33,11 +33,9 @@ namespace Game.Railroad {
 
         public Path Load() {
             Semaphore ns = (Semaphore) nextSemaphore?.GetNode();
-            Path result = new Path((Semaphore) origin.GetNode(), (Connection) destination.GetNode(),
+            return new Path((Semaphore) origin.GetNode(), (Connection) destination.GetNode(),
                 route.Select(node => node.GetNode()).ToList(), deallocated.Select(node => node.GetNode()).ToList(),
                 ns);
-
-            return result;
         }
     }
 }
