@@ -91,9 +91,9 @@ namespace Game.Board
             var points = lookupTrackBuilder.GetPoints();
             if (points.Count > 1)
             {
-                if (lookupTrackBuilder.AutoBlock > 0)
+                if (lookupTrackBuilder.BlocksCount > 0)
                 {
-                    var autoBlock = CreateAndConnectAutoBlock(points, lookupTrackBuilder.AutoBlock);
+                    var autoBlock = CreateAndConnectAutoBlock(points, lookupTrackBuilder.BlocksCount);
                     if (lookupTrackBuilder.NodeName != 0)
                     {
                         if (!AutoBlockByRef.ContainsKey(lookupTrackBuilder.NodeName))

@@ -17,14 +17,14 @@ namespace Game.Board
             this.gridCell = gridCell;
             this.visitedDirections = visitedDirections;
             lastDirection = GridDirection.Zero;
-            AutoBlock = 0;
+            BlocksCount = 0;
             Move(direction);
         }
 
         public char NodeName { get; private set; }
 
         public int TrackNumber { get; private set; }
-        public int AutoBlock { get; private set; }
+        public int BlocksCount { get; private set; }
 
         public static LookupTrackBuilder From(GridCell gridCell, GridDirection direction, Dictionary<GridCell, byte> visitedDirections)
         {
@@ -65,7 +65,7 @@ namespace Game.Board
 
                 if (newGridCell.Content == GridCell.ContentType.AutoBlock)
                 {
-                    AutoBlock++;
+                    BlocksCount++;
                     MadeMove(newGridCell);
                     direction = GridDirection.E;
                     continue;
