@@ -28,7 +28,7 @@ namespace Game.Board
                     var charAt = levelData.CharAt(r, c);
                     var gridCell = GameGrid.GetGridCell(r, c);
                     if (!visitedDirections.ContainsKey(gridCell))
-                        visitedDirections.Add(gridCell, (byte) 0);
+                        visitedDirections.Add(gridCell, 0);
                     if (GameBoard.IsStationIndication(charAt) && ((c < levelData.MaxColumns - 1 && levelData.Level[r][c + 1] == ' ')
                                                                   || (c > 0 && levelData.Level[r][c - 1] == ' ')))
                     {
