@@ -96,10 +96,10 @@ namespace Game.Board
 
             var switchConnections = new Dictionary<Point, Connection>();
             oldTrack.EndPoints
-                .Where(point1 => point1 != null)
-                .ForEach((point1) =>
+                .Where(endPoint => endPoint != null)
+                .ForEach((endPoint) =>
                 {
-                    if (point1 is Switch switchPoint)
+                    if (endPoint is Switch switchPoint)
                     {
                         if (switchPoint.Connected[0] == boardTrack.Track)
                         {
@@ -110,7 +110,7 @@ namespace Game.Board
                             switchConnections.Add(switchPoint, switchPoint.Connected[0]);
                         }
                     }
-                    point1.RemoveConnection(boardTrack.Track);
+                    endPoint.RemoveConnection(boardTrack.Track);
                 });
             GameController.NodeRepository.RemoveNode(oldTrack);
             Track firstTrack = null;
@@ -132,15 +132,15 @@ namespace Game.Board
             Node.Connect(newPoint, firstTrack);
             if (oldTrack.EndPoints[0] != null && switchConnections.ContainsKey(oldTrack.EndPoints[0]))
             {
-                Switch switch1 = (Switch)oldTrack.EndPoints[0];
-                switch1.SetConnected(firstTrack, switchConnections[oldTrack.EndPoints[0]]);
+                Switch switchPoint = (Switch)oldTrack.EndPoints[0];
+                switchPoint.SetConnected(firstTrack, switchConnections[oldTrack.EndPoints[0]]);
             }
             Node.Connect(oldTrack.EndPoints[1], secondTrack);
             Node.Connect(newPoint, secondTrack);
             if (oldTrack.EndPoints[1] != null && switchConnections.ContainsKey(oldTrack.EndPoints[1]))
             {
-                Switch switch1 = (Switch)oldTrack.EndPoints[1];
-                switch1.SetConnected(secondTrack, switchConnections[oldTrack.EndPoints[1]]);
+                Switch switchPoint = (Switch)oldTrack.EndPoints[1];
+                switchPoint.SetConnected(secondTrack, switchConnections[oldTrack.EndPoints[1]]);
             }
             newPoint.GetBoardNode()?.Refresh();
             firstTrack?.GetBoardNode()?.Refresh();
@@ -225,12 +225,12 @@ namespace Game.Board
             }
 
             var points = boardTrack1.Track.EndPoints.Union(boardTrack2.Track.EndPoints)
-                .Where(point1 => point1 != null).Distinct().ToList();
+                .Where(endPoint => endPoint != null).Distinct().ToList();
             RemoveTrack(boardTrack1);
             RemoveTrack(boardTrack2);
             var track = CreateTrack(pointList);
             track.Active = true;
-            points.ForEach(point1 => { Node.Connect(point1, track); });
+            points.ForEach(endPoint => { Node.Connect(endPoint, track); });
             return track;
         }
 
@@ -340,15 +340,15 @@ namespace Game.Board
         {
             var first = points.First();
             var last = points.Last();
-            var board = AutoBlockPrefab.GetPooledInstance<BoardAutoBlock>();
-            board.transform.SetParent(transform);
-            board.InitAutoBlock(first, last);
-            board.gameObject.isStatic = true;
+            var boardAutoBlock = AutoBlockPrefab.GetPooledInstance<BoardAutoBlock>();
+            boardAutoBlock.transform.SetParent(transform);
+            boardAutoBlock.InitAutoBlock(first, last);
+            boardAutoBlock.gameObject.isStatic = true;
 
             var autoBlock = ScriptableObject.CreateInstance<AutoBlock>();
-            autoBlock.InitAutoBlock(board, blocks);
+            autoBlock.InitAutoBlock(boardAutoBlock, blocks);
             autoBlock.SetName(first.x, first.y);
-            board.Refresh();
+            boardAutoBlock.Refresh();
             GameController.NodeRepository.AddNode(autoBlock);
             return autoBlock;
         }

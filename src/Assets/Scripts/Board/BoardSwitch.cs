@@ -40,7 +40,7 @@ namespace Game.Board
         private void SetVisibility(bool visible)
         {
             LinqExtension.ForEach(gameObject.transform.GetComponentsInChildren<Renderer>(),
-                renderer1 => renderer1.enabled = visible);
+                childRenderer => childRenderer.enabled = visible);
         }
 
 
@@ -198,16 +198,16 @@ namespace Game.Board
                 var track = connectionNode.GetBoardNode() as BoardTrack;
                 if (track != null)
                 {
-                    var switchPoint = track.GridTrackPoints.IndexOf(Point);
-                    if (switchPoint == -1)
+                    var switchPointIndex = track.GridTrackPoints.IndexOf(Point);
+                    if (switchPointIndex == -1)
                     {
                         Debug.LogWarning("Cannot find switch point on the connected track");
                         return branchSegment;
                     }
-                    var p = track.TrackPoints[switchPoint] - transform.position;
-                    var p2 = track.TrackPoints[(switchPoint == 0 ? switchPoint + 1 : switchPoint - 1)] - transform.position;
+                    var p = track.TrackPoints[switchPointIndex] - transform.position;
+                    var p2 = track.TrackPoints[(switchPointIndex == 0 ? switchPointIndex + 1 : switchPointIndex - 1)] - transform.position;
                     var p_skewed = Vector3.MoveTowards(p, p2, 40f);
-                    if (switchPoint == 0)
+                    if (switchPointIndex == 0)
                     {
                         branchSegment.Add(p);
                         branchSegment.Add(p_skewed);

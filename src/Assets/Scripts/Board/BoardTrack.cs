@@ -147,15 +147,15 @@ namespace Game.Board
 
             for (int i = 0; i < TrackPoints.Count - 1; i++)
             {
-                var gameObject2 = new GameObject("trackCollider:" + Track.Name + ":" + i);
+                var colliderObject = new GameObject("trackCollider:" + Track.Name + ":" + i);
                 int layer = LayerMask.NameToLayer("ActiveBoardElement");
-                gameObject2.transform.parent = transform;
-                gameObject2.layer = layer;
-                gameObject2.isStatic = true;
+                colliderObject.transform.parent = transform;
+                colliderObject.layer = layer;
+                colliderObject.isStatic = true;
 
                 Vector3 nextPoint = TrackPoints[i + 1];
-                Vector3 midPoint = TrackPoints[i];
-                BoxCollider collider = PolylineMeshBuilder.GetBoxCollider(midPoint, nextPoint, gameObject2);
+                Vector3 point = TrackPoints[i];
+                BoxCollider collider = PolylineMeshBuilder.GetBoxCollider(point, nextPoint, colliderObject);
 
                 colliders.Add(collider);
             }

@@ -288,10 +288,10 @@ namespace Game.Board
             // Update occupied nodes
             if (connection != null)
             {
-                var trainLength = headNode.Length - Train.HeadPosition;
+                var offset = headNode.Length - Train.HeadPosition;
                 var opposite = connection.OppositePoint(Train.HeadsTowards);
 
-                Train.OccupiedNodes = headNode.NodesAhead(trainLength, Train.Length, opposite);
+                Train.OccupiedNodes = headNode.NodesAhead(offset, Train.Length, opposite);
             }
             // If it's a sink, we need to handle things a little special like
             else if (sink != null)

@@ -45,19 +45,19 @@ namespace Game.Board
                 var toStart = k == 0 ? Vector3.zero : p - polyline[k - 1];
                 var toEnd = k == polyline.Count - 1 ? Vector3.zero : p - polyline[k + 1];
 
-                Vector3 shaker;
+                Vector3 miterDirection;
                 if (toStart == Vector3.zero)
-                    shaker = new Vector3(-toEnd.z, 0, toEnd.x);
+                    miterDirection = new Vector3(-toEnd.z, 0, toEnd.x);
                 else if (toEnd == Vector3.zero)
-                    shaker = new Vector3(-toStart.z, 0, toStart.x);
+                    miterDirection = new Vector3(-toStart.z, 0, toStart.x);
                 else
-                    shaker = Vector3.Normalize(toStart) + Vector3.Normalize(toEnd);
-                if (shaker == Vector3.zero) shaker = new Vector3(-toEnd.z, 0, toEnd.x);
-                shaker = Vector3.Normalize(shaker);
-                var angle = toStart == Vector3.zero ? Vector3.Angle(shaker, toEnd) : Vector3.Angle(toStart, shaker);
+                    miterDirection = Vector3.Normalize(toStart) + Vector3.Normalize(toEnd);
+                if (miterDirection == Vector3.zero) miterDirection = new Vector3(-toEnd.z, 0, toEnd.x);
+                miterDirection = Vector3.Normalize(miterDirection);
+                var angle = toStart == Vector3.zero ? Vector3.Angle(miterDirection, toEnd) : Vector3.Angle(toStart, miterDirection);
                 var multi = width/2/(float)Math.Sin(angle/180*Math.PI);
-                var aLine = p + shaker*multi;
-                var bLine = p + shaker*-multi;
+                var aLine = p + miterDirection*multi;
+                var bLine = p + miterDirection*-multi;
 
                 transformedLines.Add(new[] {aLine, bLine});
             }

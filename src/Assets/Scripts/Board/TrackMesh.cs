@@ -70,14 +70,14 @@ namespace Game.Board
                 var gameObject = new GameObject("trackCollider:" + boardTrack.Track.Name + ":" + i);
                 //remmeber about object's coordinates!
                 var point = boardTrack.TrackPoints[i + 1];
-                var nextPoint = boardTrack.TrackPoints[i];
+                var previousPoint = boardTrack.TrackPoints[i];
                 gameObject.transform.parent = transform;
                 var collider = gameObject.AddComponent<BoxCollider>();
-                gameObject.transform.position = Vector3.Lerp(nextPoint, point, 0.5f);
-                collider.size = new Vector3(8, 0, Vector3.Distance(nextPoint, point));
+                gameObject.transform.position = Vector3.Lerp(previousPoint, point, 0.5f);
+                collider.size = new Vector3(8, 0, Vector3.Distance(previousPoint, point));
                 collider.isTrigger = true;
 
-                var heading = point - nextPoint;
+                var heading = point - previousPoint;
                 var lookRotation = Quaternion.LookRotation(heading);
                 collider.transform.rotation = lookRotation;
                 colliders.Add(collider);
@@ -99,19 +99,19 @@ namespace Game.Board
         }
 
         private void OnTriggerEnter(Collider other) {
-            var otherTrackMesh = other.GetComponentInParent<BoardTrack>();
+            var otherTrack = other.GetComponentInParent<BoardTrack>();
 
-            if (otherTrackMesh == null)
+            if (otherTrack == null)
             {
                 return;
             }
 
-            if (otherTrackMesh.GridTrackPoints.Any(boardTrack.GridTrackPoints.Contains))
+            if (otherTrack.GridTrackPoints.Any(boardTrack.GridTrackPoints.Contains))
             {
                 return;
             }
 
-            boardTrack.Track.ConflictingTracks.Add(otherTrackMesh.Track);
+            boardTrack.Track.ConflictingTracks.Add(otherTrack.Track);
         }
     }
 }
