@@ -63,12 +63,12 @@ namespace Game.Board.Build
 				}
 			}
 
-			foreach (GridCell sm in semaphoreCells)
+			foreach (GridCell semaphoreCell in semaphoreCells)
 			{
-				if (sm.Move(GridDirection.E).HasConnection(GridCell.ConnectionType.Track, GridDirection.W))
-					sm.AddConnection(GridCell.ConnectionType.Track, GridDirection.E);
-				if (sm.Move(GridDirection.W).HasConnection(GridCell.ConnectionType.Track, GridDirection.E))
-					sm.AddConnection(GridCell.ConnectionType.Track, GridDirection.W);
+				if (semaphoreCell.Move(GridDirection.E).HasConnection(GridCell.ConnectionType.Track, GridDirection.W))
+					semaphoreCell.AddConnection(GridCell.ConnectionType.Track, GridDirection.E);
+				if (semaphoreCell.Move(GridDirection.W).HasConnection(GridCell.ConnectionType.Track, GridDirection.E))
+					semaphoreCell.AddConnection(GridCell.ConnectionType.Track, GridDirection.W);
 			}
 		}
 
@@ -397,8 +397,8 @@ namespace Game.Board.Build
 			track.InitTrack(boardTrack);
 			gridCell.SetColor(GridColors.SelectedColor);
 			currentlyBuiltTrack = new NewTrack(gridCell, boardTrack);
-			int destinations = UpdatePossibleBuildDestination(gridCell);
-			if (destinations == 0)
+			int destinationsCount = UpdatePossibleBuildDestination(gridCell);
+			if (destinationsCount == 0)
 			{
 				ShowNoMoneyText(gridCell);
 				FinishTrack();
@@ -411,8 +411,8 @@ namespace Game.Board.Build
 			currentlyBuiltTrack.Origin.RefreshColor();
 			currentlyBuiltTrack.ContinueTrack(gridCell, direction);
 			gridCell.SetColor(GridColors.SelectedColor);
-			int destinations = UpdatePossibleBuildDestination(gridCell);
-			if (destinations == 0)
+			int destinationsCount = UpdatePossibleBuildDestination(gridCell);
+			if (destinationsCount == 0)
 			{
 				FinishTrack();
 			}
@@ -424,7 +424,7 @@ namespace Game.Board.Build
 			GridDirection direction = GetDirectionFromPoints(
 				new Vector2(currentlyBuiltTrack.Origin.Column, currentlyBuiltTrack.Origin.Row), 
 				new Vector2(gridCell.Column, gridCell.Row));
-			bool endingTrackHere = !gridCell.NewTrackEndsHere();
+			bool continuingTrack = !gridCell.NewTrackEndsHere();
 
 			int row = currentlyBuiltTrack.Origin.Row;
 			int col = currentlyBuiltTrack.Origin.Column;
@@ -456,7 +456,7 @@ namespace Game.Board.Build
 			ShowMinusMoney(gridCell, -paid);
 
 			currentlyBuiltTrack.Direction = direction;
-			if (endingTrackHere)
+			if (continuingTrack)
 			{
 				ClearDestinations();
 				ContinueTrack(gridCell, direction);
@@ -1187,9 +1187,9 @@ namespace Game.Board.Build
 				AddPoint(cell.GetPoint());
 			}
 
-			public void FinishTrack(Vector2 vector2)
+			public void FinishTrack(Vector2 point)
 			{
-				AddPoint(vector2);
+				AddPoint(point);
 			}
 			
 			private void AddPoint(Vector2 point)
