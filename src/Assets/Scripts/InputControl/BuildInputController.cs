@@ -30,24 +30,24 @@ namespace InputControl {
                     return;
                 }
                 if (Input.GetMouseButtonUp(0)) {
-                    var build = raycastHit.collider.GetComponent<GridCell>();
-                    if (build != null) {
-                        build.MouseClicked();
+                    var cell = raycastHit.collider.GetComponent<GridCell>();
+                    if (cell != null) {
+                        cell.MouseClicked();
                     }
                 } else if (Input.GetMouseButtonUp(1)) {
-                    var build = raycastHit.collider.GetComponent<GridCell>();
-                    if (build != null) {
-                        build.MouseRightClicked();
+                    var cell = raycastHit.collider.GetComponent<GridCell>();
+                    if (cell != null) {
+                        cell.MouseRightClicked();
                     }
                 } else {
-                    var build = raycastHit.collider.GetComponentInParent<GridCell>();
-                    if (build != null) {
-                        if (highligtedCell != build) {
+                    var cell = raycastHit.collider.GetComponentInParent<GridCell>();
+                    if (cell != null) {
+                        if (highligtedCell != cell) {
                             if (highligtedCell != null) {
                                 highligtedCell.MouseExit();
                             }
-                            build.MouseEnter();
-                            highligtedCell = build;
+                            cell.MouseEnter();
+                            highligtedCell = cell;
                         }
                         return;
                     }
