@@ -76,8 +76,7 @@ namespace InputControl {
                 return;
             }
             if (Input.GetKeyDown(KeyCode.Escape)) {
-                var result = GameButtons.CloseAllPanels();
-                if (!result) {
+                if (!GameButtons.CloseAllPanels()) {
                     PauseController.TogglePauseMenu();
                 }
                 return;
