@@ -121,12 +121,12 @@ public class BoardCamera : MonoBehaviour
         return OrtographicSizeForTrackWidth(rounded);
     }
 
-    private static float Align(float x, int b, int o)
+    private static float Align(float x, int step, int offset)
     {
-        x -= o;
-        x /= b;
-        int a = (int)Math.Floor(x);
-        return a * b + o;
+        x -= offset;
+        x /= step;
+        int steps = (int)Math.Floor(x);
+        return steps * step + offset;
     }
 
     private static float OrtographicSizeForTrackWidth(int trackWidth)
