@@ -68,12 +68,12 @@ namespace IntegrationTests
             TestCellConnectionCount(row, column, 1);
             Assert.IsTrue(cell.HasConnection(GridCell.ConnectionType.Track, direction.Opposite()));
             var boardTrack = GetBoardTrackFromGrid(row, column);
-            var track = cell.GetPoint() == boardTrack.GridTrackPoints.First()
+            var trackEnd = cell.GetPoint() == boardTrack.GridTrackPoints.First()
                 ? boardTrack.Track.EndPoints[0]
                 : boardTrack.Track.EndPoints[1];
-            Assert.IsNotNull(track);
-            Assert.IsTrue(track is Game.Railroad.TrackEnd);
-            Assert.IsTrue(track.Connections.Contains(boardTrack.Track));
+            Assert.IsNotNull(trackEnd);
+            Assert.IsTrue(trackEnd is Game.Railroad.TrackEnd);
+            Assert.IsTrue(trackEnd.Connections.Contains(boardTrack.Track));
         }
 
         protected void SelectSemaphoreAndTestDestinations(int row, int column, int expectedDestinationCount)

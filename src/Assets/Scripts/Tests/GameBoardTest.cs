@@ -24,7 +24,7 @@ namespace IntegrationTests
         }
 
         [UnityTest]
-        public IEnumerator SplitTracHorizontalkWithSemaphore()
+        public IEnumerator SplitTrackHorizontalWithSemaphore()
         {
             SetupScene();
             GameController.GameBoard.ActivateAll();
