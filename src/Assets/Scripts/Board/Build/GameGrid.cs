@@ -1007,7 +1007,7 @@ namespace Game.Board.Build
 				if (CanBuildNewTrackTo(destination, dir.Opposite()) && CurrencyWallet.CanBuyTracks(traveledLength))
 				{
 					res.Add(destination);
-					destination.SetText(string.Format("{0:n0}", traveledLength * 1000));
+					destination.SetText(string.Format("{0:n0}", traveledLength * CryptoCurrencyWallet.TrackBuyUnitPrice));
 				}
 				if (destination.NewTrackEndsHere() || !CurrencyWallet.CanBuyTracks(traveledLength)) {
 					break;
