@@ -234,11 +234,11 @@ namespace Game.Board
                 return;
             }
 
-            var tailNode = nodesAhead.Last();
+            var lastNodeAhead = nodesAhead.Last();
 
             // Figure out what type of node we have here
-            var connection = tailNode as Connection;
-            var sink = tailNode as Sink;
+            var connection = lastNodeAhead as Connection;
+            var sink = lastNodeAhead as Sink;
 
             // Dont accept frames longer than two tiles
             var tracks = nodesAhead.OfType<Track>();
@@ -274,7 +274,7 @@ namespace Game.Board
                 Train.HeadPosition = stepLength - (headNode.Length - Train.HeadPosition);
 
                 // Update head node
-                headNode = tailNode;
+                headNode = lastNodeAhead;
 
                 // Update heading direction
                 if (connection != null)
