@@ -163,15 +163,15 @@ namespace Game.Topology
 					for (int k = 0; k < 2; k++)
 					{
 						TopologyNode<T, U> destinationNode = graphs[k].NodesIdx[destination];
-						var routingThroughStop = FindRoute(originNode, mandatoryStopNode);
+						var routingToStop = FindRoute(originNode, mandatoryStopNode);
 						var routingFromStopToDestination = FindRoute(mandatoryStopNode, destinationNode);
-						if (routingThroughStop == null || routingFromStopToDestination == null)
+						if (routingToStop == null || routingFromStopToDestination == null)
 						{
 							continue;
 						}
-						var routing = new RoutingResult((RailroadDirection)i, routingThroughStop.InitialDirection,
-							routingThroughStop.Distance + routingFromStopToDestination.Distance,
-							routingThroughStop.Route.Concat(routingFromStopToDestination.Route).ToList());
+						var routing = new RoutingResult((RailroadDirection)i, routingToStop.InitialDirection,
+							routingToStop.Distance + routingFromStopToDestination.Distance,
+							routingToStop.Route.Concat(routingFromStopToDestination.Route).ToList());
 						routingResults.Add(routing);
 					}
 				}
