@@ -234,11 +234,11 @@ namespace Game.Board
                 return;
             }
 
-            var tailNode = nodesAhead.Last();
+            var lastNodeAhead = nodesAhead.Last();
 
             // Figure out what type of node we have here
-            var connection = tailNode as Connection;
-            var sink = tailNode as Sink;
+            var connection = lastNodeAhead as Connection;
+            var sink = lastNodeAhead as Sink;
 
             // Dont accept frames longer than two tiles
             var tracks = nodesAhead.OfType<Track>();
@@ -274,7 +274,7 @@ namespace Game.Board
                 Train.HeadPosition = stepLength - (headNode.Length - Train.HeadPosition);
 
                 // Update head node
-                headNode = tailNode;
+                headNode = lastNodeAhead;
 
                 // Update heading direction
                 if (connection != null)
@@ -288,10 +288,10 @@ namespace Game.Board
             // Update occupied nodes
             if (connection != null)
             {
-                var trainLength = headNode.Length - Train.HeadPosition;
+                var offset = headNode.Length - Train.HeadPosition;
                 var opposite = connection.OppositePoint(Train.HeadsTowards);
 
-                Train.OccupiedNodes = headNode.NodesAhead(trainLength, Train.Length, opposite);
+                Train.OccupiedNodes = headNode.NodesAhead(offset, Train.Length, opposite);
             }
             // If it's a sink, we need to handle things a little special like
             else if (sink != null)
