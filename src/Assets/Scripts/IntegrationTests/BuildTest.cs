@@ -21,7 +21,7 @@ public class BuildTest : BaseBuildTest
     public IEnumerator TestSwitch1Switch5() {
         // ARRANGE
         SetupScene();
-        nodesCount = 25;
+        nodesCount = InitialNodesCount;
         Assert.AreEqual(nodesCount, NodeRepository.GetNodes().Count);
 
         GameController.LevelController.SwitchToBuildMode();
@@ -66,7 +66,7 @@ public class BuildTest : BaseBuildTest
     public IEnumerator TestSwitch2Switch3Switch4Switch6() {
         // ARRANGE
         SetupScene();
-        nodesCount = 25;
+        nodesCount = InitialNodesCount;
         Assert.AreEqual(nodesCount, NodeRepository.GetNodes().Count);
 
         GameController.LevelController.SwitchToBuildMode();
@@ -119,7 +119,7 @@ public class BuildTest : BaseBuildTest
     public IEnumerator TestSwitch8Switch9() {
         // ARRANGE
         SetupScene();
-        nodesCount = 25;
+        nodesCount = InitialNodesCount;
         Assert.AreEqual(nodesCount, NodeRepository.GetNodes().Count);
 
         GameController.LevelController.SwitchToBuildMode();
@@ -167,7 +167,7 @@ public class BuildTest : BaseBuildTest
         // ARRANGE
         SetupScene();
         GameController.LevelController.SwitchToBuildMode();
-        nodesCount = 25;
+        nodesCount = InitialNodesCount;
         GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Track);
 
         // ACT & ASSERT
@@ -245,7 +245,7 @@ public class BuildTest : BaseBuildTest
         // ARRANGE
         SetupScene();
         GameController.LevelController.SwitchToBuildMode();
-        nodesCount = 25;
+        nodesCount = InitialNodesCount;
         GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Track);
 
         // ACT & ASSERT
@@ -283,7 +283,7 @@ public class BuildTest : BaseBuildTest
         // ARRANGE
         SetupScene();
         GameController.LevelController.SwitchToBuildMode();
-        nodesCount = 25;
+        nodesCount = InitialNodesCount;
         GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Track);
 
         // ACT & ASSERT
@@ -318,7 +318,7 @@ public class BuildTest : BaseBuildTest
         // ARRANGE
         SetupScene();
         GameController.LevelController.SwitchToBuildMode();
-        nodesCount = 25;
+        nodesCount = InitialNodesCount;
         GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Track);
 
         // ACT & ASSERT
@@ -353,7 +353,7 @@ public class BuildTest : BaseBuildTest
         // ARRANGE
         SetupScene();
         GameController.LevelController.SwitchToBuildMode();
-        nodesCount = 25;
+        nodesCount = InitialNodesCount;
         GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.AutoSemaphore);
 
         // ACT & ASSERT
@@ -372,7 +372,7 @@ public class BuildTest : BaseBuildTest
         // ARRANGE
         SetupScene();
         GameController.LevelController.SwitchToBuildMode();
-        nodesCount = 25;
+        nodesCount = InitialNodesCount;
 
         // ACT & ASSERT
         yield return LeftClick(4, 21);
@@ -390,7 +390,7 @@ public class BuildTest : BaseBuildTest
         // ARRANGE
         SetupScene();
         GameController.LevelController.SwitchToBuildMode();
-        nodesCount = 25;
+        nodesCount = InitialNodesCount;
         GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.ShuntingSemaphore);
 
         // ACT & ASSERT
@@ -421,7 +421,7 @@ public class BuildTest : BaseBuildTest
         // ARRANGE
         SetupScene();
         GameController.LevelController.SwitchToBuildMode();
-        nodesCount = 25;
+        nodesCount = InitialNodesCount;
         GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Track);
 
         // ACT & ASSERT
@@ -445,7 +445,7 @@ public class BuildTest : BaseBuildTest
         // ARRANGE
         SetupScene();
         GameController.LevelController.SwitchToBuildMode();
-        nodesCount = 25;
+        nodesCount = InitialNodesCount;
         GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Track);
 
         // ACT & ASSERT
@@ -469,7 +469,7 @@ public class BuildTest : BaseBuildTest
         // ARRANGE
         SetupScene();
         GameController.LevelController.SwitchToBuildMode();
-        nodesCount = 25;
+        nodesCount = InitialNodesCount;
         GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Track);
 
         // ACT & ASSERT
@@ -496,7 +496,7 @@ public class BuildTest : BaseBuildTest
         // ARRANGE
         SetupScene();
         GameController.LevelController.SwitchToBuildMode();
-        nodesCount = 25;
+        nodesCount = InitialNodesCount;
         GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Track);
 
         // ACT & ASSERT
@@ -533,7 +533,7 @@ public class BuildTest : BaseBuildTest
         SetupScene();
         SpawnTrain(3, 5);
         GameController.LevelController.SwitchToBuildMode();
-        nodesCount = 25;
+        nodesCount = InitialNodesCount;
         GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.ManualSemaphore);
 
         // ACT & ASSERT
@@ -548,7 +548,7 @@ public class BuildTest : BaseBuildTest
         // ARRANGE
         SetupScene();
         GameController.LevelController.SwitchToBuildMode();
-        nodesCount = 25;
+        nodesCount = InitialNodesCount;
         Assert.AreEqual(nodesCount, NodeRepository.GetNodes().Count);
         GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Track);
 
@@ -567,7 +567,7 @@ public class BuildTest : BaseBuildTest
         // ARRANGE
         SetupScene();
         GameController.LevelController.SwitchToBuildMode();
-        nodesCount = 25;
+        nodesCount = InitialNodesCount;
         Assert.AreEqual(nodesCount, NodeRepository.GetNodes().Count);
         GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Track);
 
@@ -589,7 +589,7 @@ public class BuildTest : BaseBuildTest
         // ARRANGE
         SetupScene();
         GameController.LevelController.SwitchToBuildMode();
-        nodesCount = 25;
+        nodesCount = InitialNodesCount;
         Assert.AreEqual(nodesCount, NodeRepository.GetNodes().Count);
         GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.AutoSemaphore);
 
@@ -606,7 +606,7 @@ public class BuildTest : BaseBuildTest
         // ARRANGE
         SetupScene();
         GameController.LevelController.SwitchToBuildMode();
-        nodesCount = 25;
+        nodesCount = InitialNodesCount;
         Assert.AreEqual(nodesCount, NodeRepository.GetNodes().Count);
         GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.AutoSemaphore);
 
@@ -631,7 +631,7 @@ public class BuildTest : BaseBuildTest
         SetupScene();
         SpawnTrain(4, 25);
         GameController.LevelController.SwitchToBuildMode();
-        nodesCount = 25;
+        nodesCount = InitialNodesCount;
         Assert.AreEqual(nodesCount, NodeRepository.GetNodes().Count);
         GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Track);
 

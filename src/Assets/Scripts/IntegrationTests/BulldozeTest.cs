@@ -29,7 +29,7 @@ namespace IntegrationTests
 			SetupScene();
 
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			PlaceAndTestSemaphoreEast(3, 11);
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.AutoSemaphore);
@@ -49,7 +49,7 @@ namespace IntegrationTests
 			SetupScene();
 
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			PlaceAndTestSemaphoreEast(3, 11);
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Bulldoze);
@@ -69,7 +69,7 @@ namespace IntegrationTests
 			SetupScene();
 
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Bulldoze);
 			yield return LeftClick(3, 4);
@@ -86,7 +86,7 @@ namespace IntegrationTests
 			SetupScene();
 
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Bulldoze);
 			yield return LeftClick(3, 11);
@@ -113,7 +113,7 @@ namespace IntegrationTests
 			SetupScene();
 
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Bulldoze);
 			yield return LeftClick(3, 11);
@@ -138,7 +138,7 @@ namespace IntegrationTests
 			SetupScene();
 
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Track);
 			yield return LeftClick(3, 5);
@@ -174,7 +174,7 @@ namespace IntegrationTests
 			SetupScene();
 
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Track);
 			yield return LeftClick(3, 7);
@@ -210,7 +210,7 @@ namespace IntegrationTests
 			SetupScene();
 
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Track);
 			yield return LeftClick(3, 7);
@@ -242,7 +242,7 @@ namespace IntegrationTests
 			SetupScene();
 
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Track);
 			yield return LeftClick(3, 7);
@@ -275,7 +275,7 @@ namespace IntegrationTests
 			SetupScene();
 
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Track);
 			yield return LeftClick(3, 10);
@@ -307,7 +307,7 @@ namespace IntegrationTests
 			SetupScene();
 
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Bulldoze);
 			yield return LeftClick(3, 5);
@@ -329,7 +329,7 @@ namespace IntegrationTests
 			SetupScene();
 
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Bulldoze);
 			yield return LeftClick(3, 20);
@@ -351,7 +351,7 @@ namespace IntegrationTests
 			SetupScene();
 
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Bulldoze);
 			yield return LeftClick(3, 15);
@@ -379,7 +379,7 @@ namespace IntegrationTests
 			SetupScene();
 
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			PlaceAndTestSemaphoreEast(3, 13);
 			yield return new WaitForEndOfFrame();
@@ -406,7 +406,7 @@ namespace IntegrationTests
 			SetupScene();
 
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Track);
 			yield return LeftClick(3, 6);
@@ -448,7 +448,7 @@ namespace IntegrationTests
 			SetupScene();
 
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Bulldoze);
 
@@ -473,7 +473,7 @@ namespace IntegrationTests
 			SetupScene();
 
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Track);
 			yield return LeftClick(3, 7);
@@ -509,7 +509,7 @@ namespace IntegrationTests
 			SetupScene();
 
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Track);
 			yield return LeftClick(3, 7);
@@ -544,7 +544,7 @@ namespace IntegrationTests
 			SetupScene();
 
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Bulldoze);
 			yield return LeftClick(3, 4);
@@ -569,7 +569,7 @@ namespace IntegrationTests
 			SetupScene();
 
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Bulldoze);
 			yield return LeftClick(3, 31);
@@ -592,7 +592,7 @@ namespace IntegrationTests
 			SetupScene();
 
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Bulldoze);
 			yield return LeftClick(3, 28);
@@ -615,7 +615,7 @@ namespace IntegrationTests
 			SetupScene();
 
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Bulldoze);
 			yield return LeftClick(3, 28);
@@ -637,7 +637,7 @@ namespace IntegrationTests
 			SetupScene();
 
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Track);
 
@@ -668,7 +668,7 @@ namespace IntegrationTests
 			SetupScene();
 
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Bulldoze);
 			yield return LeftClick(3, 4);
@@ -710,7 +710,7 @@ namespace IntegrationTests
 			SetupScene();
 
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Bulldoze);
 			yield return LeftClick(3, 31);
@@ -737,7 +737,7 @@ namespace IntegrationTests
 			SetupScene();
 
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Bulldoze);
 			yield return LeftClick(3, 4);
@@ -770,7 +770,7 @@ namespace IntegrationTests
 			SetupScene();
 
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Track);
 			yield return LeftClick(3, 18);
@@ -825,7 +825,7 @@ namespace IntegrationTests
 			SetupScene();
 
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			PlaceAndTestSemaphoreWest(3, 20);
 
@@ -853,7 +853,7 @@ namespace IntegrationTests
 		{
 			SetupScene();
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Track);
 			yield return LeftClick(3, 5);
@@ -881,7 +881,7 @@ namespace IntegrationTests
 		{
 			SetupScene();
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Track);
 			yield return LeftClick(3, 5);
@@ -913,7 +913,7 @@ namespace IntegrationTests
 		{
 			SetupScene();
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Track);
 
@@ -944,7 +944,7 @@ namespace IntegrationTests
 		{
 			SetupScene();
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Track);
 
@@ -976,7 +976,7 @@ namespace IntegrationTests
 			SetupScene();
 
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Track);
 			yield return LeftClick(3, 5);
@@ -1009,7 +1009,7 @@ namespace IntegrationTests
 			SetupScene();
 
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Track);
 			yield return LeftClick(3, 5);
@@ -1042,7 +1042,7 @@ namespace IntegrationTests
 		{
 			SetupScene();
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.ManualSemaphore);
 
 			yield return LeftClick(3, 15);
@@ -1067,7 +1067,7 @@ namespace IntegrationTests
 		{
 			SetupScene();
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			Assert.AreEqual(nodesCount, NodeRepository.GetNodes().Count);
 
@@ -1090,7 +1090,7 @@ namespace IntegrationTests
 		{
 			SetupScene();
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			Assert.AreEqual(nodesCount, NodeRepository.GetNodes().Count);
 
@@ -1111,7 +1111,7 @@ namespace IntegrationTests
 		{
 			SetupScene();
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 
 			Assert.AreEqual(nodesCount, NodeRepository.GetNodes().Count);
 
@@ -1134,7 +1134,7 @@ namespace IntegrationTests
         {
 			SetupScene();
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 			Assert.AreEqual(nodesCount, NodeRepository.GetNodes().Count);
 
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Bulldoze);
@@ -1153,7 +1153,7 @@ namespace IntegrationTests
 		{
 			SetupScene();
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 			Assert.AreEqual(nodesCount, NodeRepository.GetNodes().Count);
 
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Bulldoze);
@@ -1199,7 +1199,7 @@ namespace IntegrationTests
         {
 			SetupScene();
 			GameController.LevelController.SwitchToBuildMode();
-			nodesCount = 25;
+			nodesCount = InitialNodesCount;
 			Assert.AreEqual(nodesCount, NodeRepository.GetNodes().Count);
 
 			GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Bulldoze);

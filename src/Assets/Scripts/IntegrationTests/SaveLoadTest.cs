@@ -28,7 +28,7 @@ namespace IntegrationTests
         {
             SetupScene();
 
-            nodesCount = 25;
+            nodesCount = InitialNodesCount;
             Assert.AreEqual(nodesCount, NodeRepository.GetNodes().Count);
 
             SaveLoad();
@@ -163,7 +163,7 @@ namespace IntegrationTests
         {
             SetupScene();
 
-            nodesCount = 25;
+            nodesCount = InitialNodesCount;
             Assert.AreEqual(nodesCount, NodeRepository.GetNodes().Count);
 
             GameController.LevelController.SwitchToBuildMode();
@@ -190,7 +190,7 @@ namespace IntegrationTests
         {
             SetupScene();
 
-            nodesCount = 25;
+            nodesCount = InitialNodesCount;
             Assert.AreEqual(nodesCount, NodeRepository.GetNodes().Count);
 
             GameController.LevelController.SwitchToBuildMode();
@@ -219,7 +219,7 @@ namespace IntegrationTests
         {
             SetupScene();
 
-            nodesCount = 25;
+            nodesCount = InitialNodesCount;
             Assert.AreEqual(nodesCount, NodeRepository.GetNodes().Count);
             
             GameController.LevelController.SwitchToBuildMode();
@@ -257,7 +257,7 @@ namespace IntegrationTests
         {
             SetupScene();
 
-            nodesCount = 25;
+            nodesCount = InitialNodesCount;
             Assert.AreEqual(nodesCount, NodeRepository.GetNodes().Count);
 
             GameController.LevelController.SwitchToBuildMode();
